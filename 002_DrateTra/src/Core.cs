@@ -19,7 +19,7 @@ namespace DrateTra
         public WebHost Host;               // kênh web tích hợp trên Windows
         public bool Away;
         public bool ClosedByUser;
-        public bool IsZalo { get { return Kind == Kind.Zalo || Kind == Kind.ZaloProfile || Kind == Kind.ZaloOtherUser; } }
+        public bool IsZalo { get { return Kind == Kind.ZaloDefault || Kind == Kind.ZaloProfile || Kind == Kind.ZaloOtherUser; } }
         public bool IsNative { get { return Kind != Kind.Web; } }
 
         public System.Collections.Generic.List<int> Pids = new System.Collections.Generic.List<int>();

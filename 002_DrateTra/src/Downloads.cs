@@ -33,7 +33,7 @@ namespace DrateTra
                     // session restore setting changed.
                     Web(Paths.Profile(a.ProfileName), !a.BuiltIn);
                 }
-                else if (a.Kind == Kind.ZaloReal)
+                else if (a.Kind == Kind.ZaloDefault)
                 {
                     // The real roaming config is left alone when Paths.Test is set.
                     if (!Paths.Test) Zalo(Paths.Roaming);

@@ -35,4 +35,21 @@ namespace DrateTra
         public long ThemeSeq;
         public string ThemeId;
     }
+
+    // One bank transfer the server has matched to this machine.
+    internal class Payment
+    {
+        public string Id;
+        public long Amount;
+        public DateTime At;
+    }
+
+    // One admin change of days; Cancels names the change it undoes, or 0.
+    internal class Adjustment
+    {
+        public long Id;
+        public int Days;
+        public DateTime At;
+        public long Cancels;
+    }
 }

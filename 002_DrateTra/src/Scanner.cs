@@ -118,7 +118,7 @@ namespace DrateTra
             Dictionary<string, string> keyOfDir = new Dictionary<string, string>();
             foreach (Account a in accounts)
             {
-                if (a.Kind == Kind.ZaloReal)
+                if (a.Kind == Kind.ZaloDefault)
                     keyOfDir[Norm(Path.Combine(Paths.Roaming, "ZaloData"))] = a.Key;
                 else if (a.Kind == Kind.ZaloProfile)
                     keyOfDir[Norm(Path.Combine(Paths.Profile(a.ProfileName), @"AppData\Roaming\ZaloData"))] = a.Key;

@@ -26,6 +26,9 @@ namespace DrateTra
         public const int SW_MINIMIZE = 6, SW_SHOWNA = 8, SW_RESTORE = 9;
         public const uint NOSIZE = 1, NOMOVE = 2, NOZORDER = 4, NOACTIVATE = 0x0010;
         public const int WM_CLOSE = 0x0010;
+        public const int WM_HOTKEY = 0x0312, WM_SYSCOMMAND = 0x0112, SC_CLOSE = 0xF060, WM_MOUSEACTIVATE = 0x0021;
+        public const int WM_NCLBUTTONDOWN = 0x00A1, HT_CAPTION = 2, VK_F12 = 0x7B;
+        public const uint SWP_NOSIZE = NOSIZE, SWP_NOZORDER = NOZORDER, SWP_NOACTIVATE = NOACTIVATE;
 
         public struct RECT
         {
