@@ -227,8 +227,14 @@ namespace DrateTra
             string guid = null;
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography"))
                 if (key != null) guid = key.GetValue("MachineGuid") as string;
+            // Mono has no Windows account ids (WindowsIdentity.User throws there): the user name
+            // stands in for the id, as it does where Windows gives none.
+            try
+            {
             using (WindowsIdentity who = WindowsIdentity.GetCurrent())
                 return machine = (guid ?? Environment.MachineName) + "|" + (who.User == null ? Environment.UserName : who.User.Value);
+            }
+            catch (NotImplementedException) { return machine = (guid ?? Environment.MachineName) + "|" + Environment.UserName; }
         }
 
         public static string BaseCode
