@@ -3,7 +3,9 @@
  * points that Win.cs, Scanner.cs, Taskbar.cs and DrateTraSetup's C_i___t_DrateTra.cs import, with
  * their signatures. It is a host with no other program's windows: enumeration finds none, window
  * queries fail for handles it does not know (it knows none), moves, shows and z-order calls succeed
- * and change nothing, DWM calls fail, hotkeys register, keys are up. The DIB calls do real work,
+ * and change nothing, DWM calls fail, hotkeys register. The keys, the mouse buttons, the foreground
+ * window and a window's process come from the X display the program runs on (with no display: keys
+ * up, no foreground window, no process). The DIB calls do real work,
  * memory status is this machine's, the process snapshot is empty. CoCreateInstance makes the
  * shell's taskbar list (every call succeeds) and shell link (Save writes a .lnk file).
  * Built by stubs/WinRT/WinRT.csproj into stubs/bin/libwindows.so; stubs/run maps the DLLs to it.
@@ -15,7 +17,11 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <pthread.h>
 #include <sys/sysinfo.h>
+#include <X11/Xlib.h>
+#include <X11/keysym.h>
+#include <X11/extensions/XRes.h>
 
 typedef int BOOL;
 typedef long HRESULT;                      /* 32-bit in the low half of the return register */
@@ -34,7 +40,6 @@ typedef uint16_t WCHAR;                    /* Mono marshals LPWStr as UTF-16 */
 /* ---- user32: no windows of other programs ---- */
 BOOL EnumWindows(void *proc, intptr_t l) { return 1; }
 BOOL EnumChildWindows(void *parent, void *proc, intptr_t l) { return 1; }
-uint32_t GetWindowThreadProcessId(void *h, uint32_t *pid) { if (pid) *pid = 0; return 0; }
 BOOL IsWindow(void *h) { return 0; }
 BOOL IsWindowVisible(void *h) { return 0; }
 BOOL IsIconic(void *h) { return 0; }
@@ -53,7 +58,6 @@ int GetWindowText(void *h, WCHAR *s, int n) { if (n > 0) s[0] = 0; return 0; }
 int GetClassName(void *h, WCHAR *s, int n) { if (n > 0) s[0] = 0; return 0; }
 void *FindWindowEx(void *parent, void *after, const WCHAR *cls, const WCHAR *title) { return 0; }
 void *WindowFromPoint(POINT p) { return 0; }
-void *GetForegroundWindow(void) { return 0; }
 void *GetShellWindow(void) { return 0; }
 BOOL SetWindowPos(void *h, void *after, int x, int y, int cx, int cy, uint32_t flags) { return 1; }
 BOOL ShowWindow(void *h, int cmd) { return 0; }  /* "was not visible before" */
@@ -61,7 +65,6 @@ BOOL SetForegroundWindow(void *h) { return 1; }
 BOOL UpdateLayeredWindow(void *h, void *screen, POINT *at, void *size, void *dc, POINT *from,
                          int key, void *blend, int flags) { return 1; }
 BOOL ReleaseCapture(void) { return 1; }
-short GetAsyncKeyState(int key) { return 0; }
 BOOL RegisterHotKey(void *h, int id, uint32_t modifiers, uint32_t key) { return 1; }
 BOOL UnregisterHotKey(void *h, int id) { return 1; }
 intptr_t SendMessage(void *h, int msg, intptr_t w, intptr_t l) { return 0; }
@@ -73,6 +76,114 @@ uint32_t GetDpiForWindow(void *h) { return 0; }
 BOOL SetProcessDPIAware(void) { return 1; }
 int PrivateExtractIcons(const WCHAR *file, int index, int cx, int cy, void **icons, int *ids,
                         int count, int flags) { return 0; }
+
+/* ---- user32 from the X display: keys, mouse buttons, the foreground window, a window's process ---- */
+static Display *x;                         /* this library's own connection, opened on first use */
+static pthread_mutex_t xLock = PTHREAD_MUTEX_INITIALIZER;
+static int (*xOthers)(Display *, XErrorEvent *);
+static int xFailed;
+
+/* A window gone in the meantime is a failed call, not the end of the program. */
+static int XFailed(Display *d, XErrorEvent *e) { if (d != x) return xOthers(d, e); xFailed = 1; return 0; }
+static Display *XBegin(void)
+{
+    static int tried;
+    pthread_mutex_lock(&xLock);
+    if (!tried) tried = 1, x = XOpenDisplay(NULL);
+    if (!x) { pthread_mutex_unlock(&xLock); return 0; }
+    xOthers = XSetErrorHandler(XFailed);
+    xFailed = 0;
+    return x;
+}
+static void XEnd(void) { XSetErrorHandler(xOthers); pthread_mutex_unlock(&xLock); }
+
+/* The window's parent and its first child (0 if none); 0 when w is no window. */
+static int Tree(Window w, Window *parent, Window *child)
+{
+    Window root, *children = 0;
+    unsigned n = 0;
+    if (!w || !XQueryTree(x, w, &root, parent, &children, &n) || xFailed) return 0;
+    *child = n ? children[0] : 0;
+    if (children) XFree(children);
+    return 1;
+}
+
+/* The process of the X client that made the window, as the server knows it; 0 if none. */
+static uint32_t Owner(Window w)
+{
+    Window parent, child;
+    XResClientIdSpec spec = {w, XRES_CLIENT_ID_PID_MASK};
+    XResClientIdValue *ids = 0;
+    long n = 0;
+    pid_t pid = -1;
+    if (!Tree(w, &parent, &child) || XResQueryClientIds(x, 1, &spec, &n, &ids) != Success) return 0;
+    for (long i = 0; i < n && pid <= 0; i++) pid = XResGetClientPid(&ids[i]);
+    XResClientIdsDestroy(n, ids);
+    return pid > 0 ? (uint32_t)pid : 0;
+}
+
+/* The process of the window; the process's first thread has the process's id. */
+uint32_t GetWindowThreadProcessId(void *h, uint32_t *pid)
+{
+    uint32_t owner = 0;
+    if (XBegin()) owner = Owner((Window)h), XEnd();
+    if (pid) *pid = owner;
+    return owner;
+}
+
+/* The window with the keyboard focus (the one under the pointer when the focus follows it), taken
+   up to the outermost window its process made, below a window manager's frame. Mono's WinForms
+   makes each form an outer window holding its client area, and hands out the client area's id as
+   the form's Handle: that inner window is the answer. The root window is no foreground window. */
+void *GetForegroundWindow(void)
+{
+    Window focus = 0, top, parent, child, root, under;
+    int revert, at;
+    unsigned buttons;
+    if (!XBegin()) return 0;
+    root = DefaultRootWindow(x);
+    XGetInputFocus(x, &focus, &revert);
+    if (focus == PointerRoot && !XQueryPointer(x, root, &under, &focus, &at, &at, &at, &at, &buttons)) focus = 0;
+    uint32_t pid = focus && focus != root ? Owner(focus) : 0;
+    for (top = focus; pid && Tree(top, &parent, &child) && parent != root && Owner(parent) == pid; ) top = parent;
+    if (!pid || !Tree(top, &parent, &child)) top = child = 0;
+    XEnd();
+    return (void *)(child ? child : top);
+}
+
+/* Down (the high bit) when the key or mouse button is held now. Virtual keys known: the mouse
+   buttons, Shift, Ctrl, Alt (either side or one side), Esc, 0-9, A-Z, F1-F24; others are up. */
+short GetAsyncKeyState(int key)
+{
+    static const struct { int key; KeySym sym, other; } named[] = {
+        {0x10, XK_Shift_L, XK_Shift_R}, {0x11, XK_Control_L, XK_Control_R}, {0x12, XK_Alt_L, XK_Alt_R},
+        {0x1B, XK_Escape}, {0xA0, XK_Shift_L}, {0xA1, XK_Shift_R}, {0xA2, XK_Control_L},
+        {0xA3, XK_Control_R}, {0xA4, XK_Alt_L}, {0xA5, XK_Alt_R}};
+    KeySym sym[2] = {0, 0};
+    int down = 0;
+    if (key >= '0' && key <= '9') sym[0] = XK_0 + key - '0';
+    else if (key >= 'A' && key <= 'Z') sym[0] = XK_a + key - 'A';
+    else if (key >= 0x70 && key <= 0x87) sym[0] = XK_F1 + key - 0x70;
+    for (size_t i = 0; i < sizeof named / sizeof *named; i++)
+        if (named[i].key == key) sym[0] = named[i].sym, sym[1] = named[i].other;
+    if (!XBegin()) return 0;
+    if (key == 1 || key == 2 || key == 4) {                /* left, right, middle */
+        Window root, child;
+        int at;
+        unsigned buttons = 0;
+        XQueryPointer(x, DefaultRootWindow(x), &root, &child, &at, &at, &at, &at, &buttons);
+        down = buttons & (key == 1 ? Button1Mask : key == 2 ? Button3Mask : Button2Mask);
+    } else {
+        char keys[32];
+        XQueryKeymap(x, keys);
+        for (int i = 0; i < 2; i++) {
+            KeyCode code = sym[i] ? XKeysymToKeycode(x, sym[i]) : 0;
+            if (code && keys[code / 8] & (1 << code % 8)) down = 1;
+        }
+    }
+    XEnd();
+    return down ? (short)0x8000 : 0;
+}
 
 /* Same name, same id, in every process (Windows ignores case): 0xC000..0xFFFF. */
 int RegisterWindowMessage(const WCHAR *name)
@@ -127,6 +238,9 @@ void *SelectObject(void *dc, void *item)
 /* ---- dwmapi: no desktop window manager ---- */
 HRESULT DwmGetWindowAttribute(void *h, int attr, void *value, int size) { return E_HANDLE; }
 HRESULT DwmSetWindowAttribute(void *h, int attr, const void *value, int size) { return E_HANDLE; }
+HRESULT DwmSetIconicThumbnail(void *h, void *bitmap, uint32_t flags) { return E_HANDLE; }
+HRESULT DwmSetIconicLivePreviewBitmap(void *h, void *bitmap, POINT *client, uint32_t flags) { return E_HANDLE; }
+HRESULT DwmInvalidateIconicBitmaps(void *h) { return E_HANDLE; }
 
 /* ---- kernel32 ---- */
 typedef struct
