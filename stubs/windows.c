@@ -57,7 +57,7 @@ void *SetFocus(void *h) { return 0; }
 int GetWindowText(void *h, WCHAR *s, int n) { if (n > 0) s[0] = 0; return 0; }
 int GetClassName(void *h, WCHAR *s, int n) { if (n > 0) s[0] = 0; return 0; }
 void *FindWindowEx(void *parent, void *after, const WCHAR *cls, const WCHAR *title) { return 0; }
-void *WindowFromPoint(POINT p) { return 0; }
+
 void *GetShellWindow(void) { return 0; }
 BOOL SetWindowPos(void *h, void *after, int x, int y, int cx, int cy, uint32_t flags) { return 1; }
 BOOL ShowWindow(void *h, int cmd) { return 0; }  /* "was not visible before" */
@@ -146,6 +146,23 @@ void *GetForegroundWindow(void)
     if (focus == PointerRoot && !XQueryPointer(x, root, &under, &focus, &at, &at, &at, &at, &buttons)) focus = 0;
     uint32_t pid = focus && focus != root ? Owner(focus) : 0;
     for (top = focus; pid && Tree(top, &parent, &child) && parent != root && Owner(parent) == pid; ) top = parent;
+    if (!pid || !Tree(top, &parent, &child)) top = child = 0;
+    XEnd();
+    return (void *)(child ? child : top);
+}
+
+/* The window on top at a screen point, as GetForegroundWindow answers it: the outermost window its
+   process made there (below a window manager's frame), then that form's client area. The root and
+   windows that take no input (InputOnly) are no answer. */
+void *WindowFromPoint(POINT p)
+{
+    Window root, top = 0, parent, child = 0, under;
+    int x0, y0;
+    uint32_t pid = 0;
+    if (!XBegin()) return 0;
+    root = DefaultRootWindow(x);
+    if (XTranslateCoordinates(x, root, root, p.x, p.y, &x0, &y0, &under) && under)
+        for (top = under; top && !(pid = Owner(top)) && Tree(top, &parent, &child); top = child) { }
     if (!pid || !Tree(top, &parent, &child)) top = child = 0;
     XEnd();
     return (void *)(child ? child : top);
