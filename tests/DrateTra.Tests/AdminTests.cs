@@ -48,24 +48,28 @@ namespace DrateTra.Tests
         [Fact]
         public void FeeSwitchAndDayShiftChangeTheLicenceAndSurviveSaveAndLoad()
         {
-            Sidebar bar = NoticePanelTests.Started();
-            using (AdminDialog admin = Shown(bar))
+            // The next sidebars start on the deadline found here.
+            using (TestFolder.Keep(Paths.LicenseFile))
             {
-                CheckBox paid = admin.Controls.OfType<CheckBox>().Single();
-                Assert.True(paid.Checked);
-                paid.Checked = false;
-                Assert.True(bar.Unlimited);
-                Assert.Equal("∞", bar.Countdown);
-                Assert.False(License.Load().PaidMode);
+                Sidebar bar = NoticePanelTests.Started();
+                using (AdminDialog admin = Shown(bar))
+                {
+                    CheckBox paid = admin.Controls.OfType<CheckBox>().Single();
+                    Assert.True(paid.Checked);
+                    paid.Checked = false;
+                    Assert.True(bar.Unlimited);
+                    Assert.Equal("∞", bar.Countdown);
+                    Assert.False(License.Load().PaidMode);
 
-                paid.Checked = true;
-                DateTime until = License.Load().Until;
-                admin.Controls.OfType<NumericUpDown>().Single().Value = 5;
-                Named(admin, "Áp dụng").PerformClick();
-                Assert.Equal(until.AddDays(5), License.Load().Until, TimeSpan.FromSeconds(5));
-                Assert.Contains(bar.Countdown, admin.Controls.OfType<Label>().First().Text);
+                    paid.Checked = true;
+                    DateTime until = License.Load().Until;
+                    admin.Controls.OfType<NumericUpDown>().Single().Value = 5;
+                    Named(admin, "Áp dụng").PerformClick();
+                    Assert.Equal(until.AddDays(5), License.Load().Until, TimeSpan.FromSeconds(5));
+                    Assert.Contains(bar.Countdown, admin.Controls.OfType<Label>().First().Text);
+                }
+                bar.Quit(false);
             }
-            bar.Quit(false);
         }
 
         [Fact]

@@ -84,19 +84,23 @@ namespace DrateTra.Tests
         [Fact]
         public void LoadAfterAWipedCopyStartsWithTheTrialOver()
         {
-            File.Delete(Paths.LicenseFile);
-            License first = License.Load();
-            Assert.True(License.FreshInstall);
-            Assert.True(first.Active);
-            Assert.True(File.Exists(Paths.LicenseFile));
+            // The sidebars of later tests start on the licence found here, not on the ended trial.
+            using (TestFolder.Keep(Paths.LicenseFile))
+            {
+                File.Delete(Paths.LicenseFile);
+                License first = License.Load();
+                Assert.True(License.FreshInstall);
+                Assert.True(first.Active);
+                Assert.True(File.Exists(Paths.LicenseFile));
 
-            File.WriteAllText(Paths.LicenseFile, "");
-            License wiped = License.Load();
-            Assert.False(License.FreshInstall);
-            Assert.False(wiped.Active);
-            Assert.Equal("Hết hạn", wiped.Countdown);
-            // Load saved a good record again, which the next Load keeps.
-            Assert.Equal(wiped.Until, License.Load().Until);
+                File.WriteAllText(Paths.LicenseFile, "");
+                License wiped = License.Load();
+                Assert.False(License.FreshInstall);
+                Assert.False(wiped.Active);
+                Assert.Equal("Hết hạn", wiped.Countdown);
+                // Load saved a good record again, which the next Load keeps.
+                Assert.Equal(wiped.Until, License.Load().Until);
+            }
         }
 
         [Fact]

@@ -21,7 +21,7 @@ namespace DrateTra.Tests
 
         internal static Sidebar Started()
         {
-            Sidebar bar = new Sidebar();
+            Sidebar bar = SidebarTests.TakesItsWindows(new Sidebar());
             bar.Show();
             Application.DoEvents();
             return bar;

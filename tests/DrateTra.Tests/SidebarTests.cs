@@ -21,9 +21,17 @@ namespace DrateTra.Tests
     {
         internal static Sidebar Started()
         {
-            Sidebar bar = new Sidebar();
+            Sidebar bar = TakesItsWindows(new Sidebar());
             bar.Show();
             Pump(300);
+            return bar;
+        }
+
+        // Windows closes the windows a form owns (payment, update) along with it; Mono leaves them
+        // open, so here the sidebar closes them as it closes, and the next test meets none.
+        internal static Sidebar TakesItsWindows(Sidebar bar)
+        {
+            bar.FormClosed += delegate { foreach (Form f in bar.OwnedForms) f.Close(); };
             return bar;
         }
 

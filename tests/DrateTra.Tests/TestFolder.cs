@@ -5,7 +5,7 @@
  * is a new temp folder, DRATETRA_SERVER a free loopback port and DRATETRA_QR that port's /qr.
  * A setting already made (by the run's start, or by this assembly in another app domain) is kept,
  * and the domain that made one takes it away again when it ends. Billing starts the billing
- * stand-in on that port the first time a test asks for it.
+ * stand-in on that port the first time a test asks for it; Keep puts back a data file a test changes.
  */
 using System;
 using System.Collections.Generic;
@@ -76,6 +76,20 @@ namespace DrateTra.Tests
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             return "http://127.0.0.1:" + port;
+        }
+
+        // A data file as a test found it, put back (or taken away again) when the test is done.
+        public static IDisposable Keep(string file)
+        {
+            string text = File.Exists(file) ? File.ReadAllText(file) : null;
+            return new Kept(() => { if (text == null) File.Delete(file); else File.WriteAllText(file, text); });
+        }
+
+        private sealed class Kept : IDisposable
+        {
+            private readonly Action back;
+            public Kept(Action back) { this.back = back; }
+            public void Dispose() { back(); }
         }
 
         // The billing stand-in, started once for the run on the port of DRATETRA_SERVER.

@@ -11,10 +11,13 @@ using Xunit;
 
 namespace DrateTra.Tests
 {
-    public class UpdatesTests
+    public class UpdatesTests : IDisposable
     {
         private readonly Stubs.BillingServer server = TestFolder.Billing;
         private static readonly Version Newer = new Version(Updates.Current.Major, Updates.Current.Minor, Updates.Current.Build + 1);
+
+        // Nothing stays published: a sidebar started later would offer it in an UpdateWindow.
+        public void Dispose() { server.Release(null, null, null); }
 
         private static byte[] Setup(int size)
         {
