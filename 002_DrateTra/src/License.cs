@@ -231,8 +231,8 @@ namespace DrateTra
             // stands in for the id, as it does where Windows gives none.
             try
             {
-            using (WindowsIdentity who = WindowsIdentity.GetCurrent())
-                return machine = (guid ?? Environment.MachineName) + "|" + (who.User == null ? Environment.UserName : who.User.Value);
+                using (WindowsIdentity who = WindowsIdentity.GetCurrent())
+                    return machine = (guid ?? Environment.MachineName) + "|" + (who.User == null ? Environment.UserName : who.User.Value);
             }
             catch (NotImplementedException) { return machine = (guid ?? Environment.MachineName) + "|" + Environment.UserName; }
         }
