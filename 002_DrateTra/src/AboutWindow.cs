@@ -4,7 +4,8 @@
  * in the spot's colour. Each spot's title and detail go in a label inside the words area (the
  * part between the bar and the panel): bar spots on its left side, panel spots on its right, at
  * the height the spot asks for, pushed apart when they would overlap, with a line to the spot.
- * The logo and a heading sit in the middle. A click or Esc closes it.
+ * The logo and a heading sit in the middle; on a narrow words area the labels of both sides and
+ * the heading are kept apart too. A click or Esc closes it.
  */
 using System;
 using System.Collections.Generic;
@@ -26,9 +27,13 @@ namespace DrateTra
         private readonly Bitmap shot;
         /// <summary>Where each spot's label goes, in the order of spots.</summary>
         private readonly Rectangle[] labels;
+        /// <summary>Where the logo, the heading and how to close go.</summary>
+        private readonly Rectangle heading;
         private readonly Font head = new Font("Segoe UI", 14f, FontStyle.Bold);
         private readonly Font bold = new Font("Segoe UI", 10f, FontStyle.Bold);
         private readonly Font body = new Font("Segoe UI", 9f);
+
+        private const string Title = "Hướng dẫn sử dụng", HowToClose = "Bấm vào bất kỳ đâu hoặc nhấn Esc để đóng";
 
         private int S(int v) { return (int)Math.Round(v * scale); }
 
@@ -39,7 +44,7 @@ namespace DrateTra
             this.logo = logo;
             origin = unit.Location;
             this.area = Local(area);
-            Text = "Hướng dẫn sử dụng";
+            Text = Title;
             FormBorderStyle = FormBorderStyle.None;
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.Manual;
@@ -50,7 +55,7 @@ namespace DrateTra
             Cursor = Cursors.Hand;
             Bounds = unit;
             shot = Snapshot(unit);
-            labels = Arrange();
+            labels = Arrange(out heading);
         }
 
         /// <summary>Spots and the words area arrive in screen coordinates.</summary>
@@ -77,41 +82,52 @@ namespace DrateTra
         }
 
         // Each label is sized to its words and aims at the spot's Want height (its middle when
-        // unset); Under puts the label below that height instead of around it. Labels on one side
-        // that would overlap are pushed down, then back up from the bottom edge.
-        private Rectangle[] Arrange()
+        // unset); Under puts the label below that height instead of around it. The heading's
+        // block (logo, heading, how to close) aims a quarter down the words area. Blocks that
+        // share columns would overlap when at the same height: those on one side always, and
+        // on a narrow words area those of both sides and the heading. They are pushed down in
+        // order of height, then back up from the bottom edge.
+        private Rectangle[] Arrange(out Rectangle middle)
         {
-            Rectangle[] boxes = new Rectangle[spots.Count];
-            int gap = S(8);
-            foreach (bool right in new[] { false, true })
+            Rectangle[] boxes = new Rectangle[spots.Count + 1];
+            for (int i = 0; i < spots.Count; i++)
             {
-                List<int> side = new List<int>();
-                for (int i = 0; i < spots.Count; i++)
-                {
-                    GuideSpot s = spots[i];
-                    if (s.Right != right) continue;
-                    Size words = Words(s);
-                    Rectangle spot = Local(s.Area);
-                    int aim = s.Want != 0 ? s.Want - origin.Y : spot.Y + spot.Height / 2;
-                    int y = s.Under ? aim : aim - words.Height / 2;
-                    int x = right ? area.Right - S(24) - words.Width : area.Left + S(24);
-                    boxes[i] = new Rectangle(x, y, words.Width, words.Height);
-                    side.Add(i);
-                }
-                side.Sort((a, b) => boxes[a].Y.CompareTo(boxes[b].Y));
-                for (int k = 0; k < side.Count; k++)
-                {
-                    int floor = k == 0 ? gap : boxes[side[k - 1]].Bottom + gap;
-                    if (boxes[side[k]].Y < floor) boxes[side[k]].Y = floor;
-                }
-                for (int k = side.Count - 1; k >= 0; k--)
-                {
-                    int ceiling = k == side.Count - 1 ? Height - gap : boxes[side[k + 1]].Y - gap;
-                    if (boxes[side[k]].Bottom > ceiling) boxes[side[k]].Y = ceiling - boxes[side[k]].Height;
-                }
+                GuideSpot s = spots[i];
+                Size words = Words(s);
+                Rectangle spot = Local(s.Area);
+                int aim = s.Want != 0 ? s.Want - origin.Y : spot.Y + spot.Height / 2;
+                int y = s.Under ? aim : aim - words.Height / 2;
+                int x = s.Right ? area.Right - S(24) - words.Width : area.Left + S(24);
+                boxes[i] = new Rectangle(x, y, words.Width, words.Height);
             }
+            int size = S(72), wide = Math.Max(size, Math.Max(TextRenderer.MeasureText(Title, head).Width, TextRenderer.MeasureText(HowToClose, body).Width));
+            boxes[spots.Count] = new Rectangle(area.X + (area.Width - wide) / 2, area.Y + area.Height / 4 - size / 2, wide, size + S(64));
+
+            int gap = S(8);
+            List<int> order = new List<int>();
+            for (int i = 0; i < boxes.Length; i++) order.Add(i);
+            order.Sort((a, b) => boxes[a].Y != boxes[b].Y ? boxes[a].Y.CompareTo(boxes[b].Y) : a.CompareTo(b));
+            for (int k = 0; k < order.Count; k++)
+            {
+                int floor = gap;
+                for (int j = 0; j < k; j++)
+                    if (Across(boxes[order[j]], boxes[order[k]])) floor = Math.Max(floor, boxes[order[j]].Bottom + gap);
+                if (boxes[order[k]].Y < floor) boxes[order[k]].Y = floor;
+            }
+            for (int k = order.Count - 1; k >= 0; k--)
+            {
+                int ceiling = Height - gap;
+                for (int j = k + 1; j < order.Count; j++)
+                    if (Across(boxes[order[j]], boxes[order[k]])) ceiling = Math.Min(ceiling, boxes[order[j]].Y - gap);
+                if (boxes[order[k]].Bottom > ceiling) boxes[order[k]].Y = ceiling - boxes[order[k]].Height;
+            }
+            middle = boxes[spots.Count];
+            Array.Resize(ref boxes, spots.Count);
             return boxes;
         }
+
+        /// <summary>Two blocks share columns, so one has to go above the other.</summary>
+        private static bool Across(Rectangle a, Rectangle b) { return a.Left < b.Right && b.Left < a.Right; }
 
         /// <summary>A wide spot's words may run longer before they wrap.</summary>
         private Size Words(GuideSpot s)
@@ -134,15 +150,16 @@ namespace DrateTra
             for (int i = 0; i < spots.Count; i++) DrawSpot(g, spots[i], labels[i]);
         }
 
-        // The logo, the heading and how to close, in the middle of the words area.
+        // The logo, the heading and how to close, in the middle of the words area, at the
+        // height Arrange left them.
         private void DrawHeading(Graphics g)
         {
             int size = S(72);
-            int cx = area.X + area.Width / 2, y = area.Y + area.Height / 4 - size / 2;
+            int cx = area.X + area.Width / 2, y = heading.Y;
             if (logo != null) Images.DrawShaped(g, logo, new Rectangle(cx - size / 2, y, size, size), size * 6 / 25);
-            TextRenderer.DrawText(g, "Hướng dẫn sử dụng", head, new Rectangle(area.X, y + size + S(10), area.Width, S(30)),
+            TextRenderer.DrawText(g, Title, head, new Rectangle(area.X, y + size + S(10), area.Width, S(30)),
                 Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix);
-            TextRenderer.DrawText(g, "Bấm vào bất kỳ đâu hoặc nhấn Esc để đóng", body, new Rectangle(area.X, y + size + S(42), area.Width, S(22)),
+            TextRenderer.DrawText(g, HowToClose, body, new Rectangle(area.X, y + size + S(42), area.Width, S(22)),
                 Color.FromArgb(190, 198, 214), TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix);
         }
 
