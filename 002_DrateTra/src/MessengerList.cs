@@ -24,25 +24,34 @@ namespace DrateTra
         {
             try
             {
-                IntPtr drawn = Win.FindChild(page, "Chrome_RenderWidgetHostHWND");
-                List<AutomationElement> links = new List<AutomationElement>();
-                List<string> addresses = new List<string>();
-                foreach (AutomationElement link in AutomationElement.FromHandle(drawn != IntPtr.Zero ? drawn : window).FindAll(TreeScope.Descendants, Links))
-                {
-                    if (!wanted()) return PcChats.Result.Stopped;
-                    object value;
-                    if (link.Current.IsOffscreen || !link.TryGetCurrentPattern(ValuePattern.Pattern, out value)) continue;
-                    links.Add(link);
-                    addresses.Add(((ValuePattern)value).Current.Value);
-                }
+                List<KeyValuePair<AutomationElement, string>> links = Shown(window, page, wanted);
+                if (links == null) return PcChats.Result.Stopped;
                 int index;
-                PcChats.Result result = Pick(addresses, id, out index);
+                PcChats.Result result = Pick(links.ConvertAll(l => l.Value), id, out index);
                 if (result != PcChats.Result.Done) return result;
                 if (!wanted()) return PcChats.Result.Stopped;
-                return PcChats.Act(links[index]) ? PcChats.Result.Done : PcChats.Result.Failed;
+                return PcChats.Act(links[index].Key) ? PcChats.Result.Done : PcChats.Result.Failed;
             }
             // The page redrew its list or closed while it was read: the next pass reads it again.
             catch (Exception) { return PcChats.Result.NotShown; }
+        }
+
+        /// <summary>
+        /// The links the page shows now, each with its address; null when the caller stopped
+        /// wanting them on the way.
+        /// </summary>
+        internal static List<KeyValuePair<AutomationElement, string>> Shown(IntPtr window, IntPtr page, Func<bool> wanted)
+        {
+            IntPtr drawn = Win.FindChild(page, "Chrome_RenderWidgetHostHWND");
+            List<KeyValuePair<AutomationElement, string>> links = new List<KeyValuePair<AutomationElement, string>>();
+            foreach (AutomationElement link in AutomationElement.FromHandle(drawn != IntPtr.Zero ? drawn : window).FindAll(TreeScope.Descendants, Links))
+            {
+                if (!wanted()) return null;
+                object value;
+                if (link.Current.IsOffscreen || !link.TryGetCurrentPattern(ValuePattern.Pattern, out value)) continue;
+                links.Add(new KeyValuePair<AutomationElement, string>(link, ((ValuePattern)value).Current.Value));
+            }
+            return links;
         }
 
         /// <summary>

@@ -328,10 +328,11 @@ namespace DrateTra
             return at.Date == DateTime.Today ? at.ToString("HH:mm") : at.ToString("dd/MM");
         }
 
+        private static string PillText(int count) { return count > 99 ? "99+" : count.ToString(); }
+
         private int PillWidth(int count)
         {
-            string text = count > 99 ? "99+" : count.ToString();
-            return Math.Max(Px(18), TextRenderer.MeasureText(text, small, Size.Empty, TextFormatFlags.NoPadding).Width + Px(8));
+            return Math.Max(Px(18), TextRenderer.MeasureText(PillText(count), small, Size.Empty, TextFormatFlags.NoPadding).Width + Px(8));
         }
 
         // A rounded count at x, centred on y; returns its right edge.
@@ -341,7 +342,7 @@ namespace DrateTra
             using (GraphicsPath path = Images.RoundRect(r, Px(8)))
             using (Brush b = new SolidBrush(fill))
                 g.FillPath(b, path);
-            TextRenderer.DrawText(g, count > 99 ? "99+" : count.ToString(), small, r, Color.White, Middle);
+            TextRenderer.DrawText(g, PillText(count), small, r, Color.White, Middle);
             return r.Right;
         }
 

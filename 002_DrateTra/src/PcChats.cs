@@ -94,7 +94,7 @@ namespace DrateTra
         }
 
         /// <summary>The item's name, then the names of the texts inside it, one a line.</summary>
-        internal static string TextOf(AutomationElement item)
+        private static string TextOf(AutomationElement item)
         {
             StringBuilder text = new StringBuilder(item.Current.Name);
             foreach (AutomationElement part in item.FindAll(TreeScope.Descendants, Texts))

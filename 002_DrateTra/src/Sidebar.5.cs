@@ -778,16 +778,8 @@ namespace DrateTra
                 {
                     if (locked || welcome || !Win.Usable(w)) continue;
                     Rectangle r = Win.Bounds(w);
-                    using (Bitmap shot = new Bitmap(Math.Max(1, r.Width), Math.Max(1, r.Height)))
-                    {
-                        using (Graphics s = Graphics.FromImage(shot))
-                        {
-                            IntPtr dc = s.GetHdc();
-                            Win.PrintWindow(w, dc, 2); // PW_RENDERFULLCONTENT
-                            s.ReleaseHdc(dc);
-                        }
-                        g.DrawImage(shot, r.X - u.X, r.Y - u.Y);
-                    }
+                    using (Bitmap shot = Popups.Capture(w))
+                        if (shot != null) g.DrawImage(shot, r.X - u.X, r.Y - u.Y);
                 }
             }
             if (noticePanel.Visible)

@@ -20,7 +20,6 @@ using System.Threading;
 using System.Windows.Automation;
 using System.Windows.Forms;
 
-using Condition = System.Windows.Automation.Condition;
 using Timer = System.Windows.Forms.Timer;
 
 namespace DrateTra
@@ -685,15 +684,11 @@ namespace DrateTra
             List<KeyValuePair<string, string>> chats = new List<KeyValuePair<string, string>>();
             try
             {
-                IntPtr drawn = Win.FindChild(page, "Chrome_RenderWidgetHostHWND");
-                Condition links = new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Hyperlink);
-                foreach (AutomationElement link in AutomationElement.FromHandle(drawn != IntPtr.Zero ? drawn : page).FindAll(TreeScope.Descendants, links))
+                foreach (KeyValuePair<AutomationElement, string> link in MessengerList.Shown(page, page, () => true))
                 {
-                    object value;
-                    if (link.Current.IsOffscreen || !link.TryGetCurrentPattern(ValuePattern.Pattern, out value)) continue;
-                    Match id = ChatLink.Match(((ValuePattern)value).Current.Value ?? "");
+                    Match id = ChatLink.Match(link.Value ?? "");
                     if (id.Success && !chats.Exists(c => c.Key == id.Groups[1].Value))
-                        chats.Add(new KeyValuePair<string, string>(id.Groups[1].Value, link.Current.Name));
+                        chats.Add(new KeyValuePair<string, string>(id.Groups[1].Value, link.Key.Current.Name));
                 }
             }
             catch (Exception) { }   // the page redrew or closed while it was read: the next read tries again

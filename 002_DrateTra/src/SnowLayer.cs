@@ -61,8 +61,6 @@ namespace DrateTra
             this.scale = scale;
         }
 
-        internal IList<Flake> Flakes { get { return flakes.AsReadOnly(); } }
-
         /// <summary>
         /// One picture per flake size: a soft white disc fading out to its rim, around a faint
         /// blue edge that keeps it visible over white cards.

@@ -4,15 +4,12 @@
  * and the page follows. IsHost tells these forms apart from other windows.
  */
 using System;
-using System.Collections.Generic;
 using System.Windows.Forms;
 
 namespace DrateTra
 {
     internal class WebHost : Form
     {
-        private static readonly List<WebHost> hosts = new List<WebHost>();
-
         public IntPtr Child { get; private set; }
 
         public WebHost()
@@ -20,7 +17,6 @@ namespace DrateTra
             FormBorderStyle = FormBorderStyle.None;
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.Manual;
-            hosts.Add(this);
         }
 
         // Takes the page window in; it keeps filling this form until the form is disposed.
@@ -45,15 +41,7 @@ namespace DrateTra
 
         public static bool IsHost(IntPtr h)
         {
-            foreach (WebHost host in hosts)
-                if (host.IsHandleCreated && host.Handle == h) return true;
-            return false;
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            hosts.Remove(this);
-            base.Dispose(disposing);
+            return Control.FromHandle(h) is WebHost;
         }
     }
 }

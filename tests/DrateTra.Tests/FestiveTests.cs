@@ -23,6 +23,14 @@ namespace DrateTra.Tests
             return host;
         }
 
+        // The layer keeps its flakes to itself; the test reads them from its private list.
+        private static PointF[] Places(SnowLayer snow)
+        {
+            var flakes = (System.Collections.Generic.List<SnowLayer.Flake>)typeof(SnowLayer)
+                .GetField("flakes", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(snow);
+            return flakes.Select(f => new PointF(f.X, f.Y)).ToArray();
+        }
+
         [Fact]
         public void FlakesStayInsideTheirWindowAndRestWhenHidden()
         {
@@ -36,7 +44,7 @@ namespace DrateTra.Tests
                 for (int i = 0; i < 300; i++)
                 {
                     snow.Step(true, 0.1f, sprites);
-                    PointF[] now = snow.Flakes.Select(f => new PointF(f.X, f.Y)).ToArray();
+                    PointF[] now = Places(snow);
                     Assert.NotEmpty(now);
                     Assert.All(now, p => Assert.True(p.X >= 0 && p.X < width && p.Y >= 0 && p.Y < height, p.ToString()));
                     if (before != null) Assert.NotEqual(before, now);
@@ -46,7 +54,7 @@ namespace DrateTra.Tests
                 for (int i = 0; i < 10; i++) snow.Step(false, 0.1f, sprites);
                 host.Hide();
                 for (int i = 0; i < 10; i++) snow.Step(true, 0.1f, sprites);
-                Assert.Equal(before, snow.Flakes.Select(f => new PointF(f.X, f.Y)).ToArray());
+                Assert.Equal(before, Places(snow));
                 snow.Dispose();
             }
         }
