@@ -47,26 +47,6 @@ namespace DrateTra.Tests
             return File.ReadAllText(file + ".ran").Trim().Split('|');
         }
 
-        // Presses a button of the dialog with this title as soon as it shows.
-        static void Answer(string title, string button)
-        {
-            Timer wait = new Timer { Interval = 50 };
-            wait.Tick += delegate
-            {
-                foreach (Form f in Application.OpenForms)
-                    if (f.Text == title)
-                        foreach (Control c in f.Controls)
-                            if (c is Button && c.Text == button)
-                            {
-                                wait.Stop();
-                                wait.Dispose();
-                                ((Button)c).PerformClick();
-                                return;
-                            }
-            };
-            wait.Start();
-        }
-
         static object Call(Sidebar bar, string name, params object[] args)
         {
             foreach (MethodInfo m in typeof(Sidebar).GetMethods(BindingFlags.NonPublic | BindingFlags.Instance))
@@ -124,11 +104,11 @@ namespace DrateTra.Tests
             {
                 Account pc = Account.Pc("pc91", "Nang", exe);
                 Get<List<Account>>(bar, "accounts").Add(pc);
-                Answer("Máy sắp hết RAM", "Hủy bỏ");
+                SidebarTests.Answer("Máy sắp hết RAM", "Hủy bỏ");
                 Call(bar, "Select", pc);
                 Assert.Equal(DateTime.MinValue, pc.LaunchedAt);
 
-                Answer("Máy sắp hết RAM", "Vẫn mở");
+                SidebarTests.Answer("Máy sắp hết RAM", "Vẫn mở");
                 Call(bar, "Select", pc);
                 Assert.Equal(Path.GetDirectoryName(exe), Ran(exe)[1]);
             }

@@ -189,22 +189,22 @@ namespace DrateTra.Tests
         public void CloseAsksStaysOnCancelAndEndsOnOnlyDrateTra()
         {
             Sidebar bar = Started();
-            Answer("Hủy");
+            Answer("Tắt DrateTra", "Hủy");
             bar.AskClose();
             Assert.False(bar.IsDisposed);
-            Answer("Chỉ đóng DrateTra");
+            Answer("Tắt DrateTra", "Chỉ đóng DrateTra");
             bar.AskClose();
             Assert.True(bar.IsDisposed);
         }
 
-        // Presses a button of the close question as soon as it shows.
-        static void Answer(string button)
+        // Presses a button of the dialog with this title as soon as it shows.
+        internal static void Answer(string title, string button)
         {
             System.Windows.Forms.Timer wait = new System.Windows.Forms.Timer { Interval = 50 };
             wait.Tick += delegate
             {
                 foreach (Form f in Application.OpenForms)
-                    if (f.Text == "Tắt DrateTra")
+                    if (f.Text == title)
                         foreach (Control c in f.Controls)
                             if (c is Button && c.Text == button)
                             {
