@@ -473,7 +473,9 @@ namespace DrateTra
             p.Title = new Rectangle(left, y, width, S(60));
             p.Sub = new Rectangle(left, y + S(68), width, S(24));
             p.Action = new Rectangle(left, y + S(116), width, S(64));
-            p.Note = new Rectangle(left, y + S(180), width, S(36));
+            // The status line may run to several lines (Launcher's advice has four): it takes the
+            // room down to the legal text.
+            p.Note = new Rectangle(left, y + S(180), width, Math.Max(S(36), p.Legal.Y - y - S(180)));
             return p;
         }
 

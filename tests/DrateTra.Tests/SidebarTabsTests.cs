@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
@@ -142,6 +143,42 @@ namespace DrateTra.Tests
                 Store.Save(accounts);
                 bar.Quit(false);
             }
+        }
+
+        [Fact]
+        public void AMissingProgramsPageShowsAllOfItsAdvice()
+        {
+            Sidebar bar = SidebarTests.Started();
+            try
+            {
+                Account pc = Account.Pc("pc92", "Da go", Path.Combine(TestFolder.Path, "da go", "Da go.exe"));
+                Get<List<Account>>(bar, "accounts").Add(pc);
+                Call(bar, "Select", pc);
+                string advice = Get<string>(bar, "notice");
+                Assert.EndsWith("xóa tab này rồi thêm lại bằng nút +.", advice);
+                Bitmap with = Page(bar);
+                Call(bar, "Say", null, false);
+                Bitmap without = Page(bar);
+                // The rows the message changes on the page span all its lines but the last's height.
+                int top = -1, bottom = -1;
+                for (int y = 0; y < with.Height; y++)
+                    for (int x = bar.Px(92); x < with.Width; x++)
+                        if (with.GetPixel(x, y) != without.GetPixel(x, y)) { if (top < 0) top = y; bottom = y; break; }
+                using (Font small = new Font("Segoe UI", 8.5f))
+                {
+                    Size need = TextRenderer.MeasureText(advice, small, new Size(bar.Width - bar.Px(132), 0),
+                        TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
+                    Assert.True(bottom - top > need.Height - small.Height, (bottom - top) + " of " + need.Height);
+                }
+            }
+            finally { bar.Quit(false); }
+        }
+
+        static Bitmap Page(Sidebar bar)
+        {
+            Bitmap shot = new Bitmap(bar.Width, bar.Height);
+            bar.DrawToBitmap(shot, new Rectangle(0, 0, bar.Width, bar.Height));
+            return shot;
         }
 
         [Fact]
