@@ -1,11 +1,9 @@
 /*
  * Downloads.Prepare in the test folder: a web tab's browser preferences point at the shared
- * folder, and a Zalo window's config.json gets the folder only where it held a default one. The
- * Zalo tests find the profile's Downloads already linked to the shared folder (a symbolic link
- * made with ln and its log), so Link leaves it as it is and the config route runs.
+ * folder, and a Zalo window's profile gets its Downloads linked there (through cmd.exe's mklink)
+ * and its config.json the folder only where it held a default one.
  */
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Web.Script.Serialization;
@@ -42,14 +40,10 @@ namespace DrateTra.Tests
             Assert.Null(WebPermission.Child(json, "session", false));
         }
 
-        // A Zalo window whose Downloads is already linked, with config.json holding text.
+        // A Zalo window's profile with config.json holding text.
         private static string ZaloConfig(Account zalo, string text)
         {
             string home = Paths.Profile(zalo.ProfileName).Replace('\\', '/');
-            Directory.CreateDirectory(home);
-            Directory.CreateDirectory(Downloads.Folder);
-            using (Process ln = Process.Start("ln", "-s \"" + Downloads.Folder + "\" \"" + home + "/Downloads\"")) ln.WaitForExit();
-            File.WriteAllText(Path.Combine(home, "downloads-tro-vao.txt"), Downloads.Folder);
             string config = Path.Combine(home, "AppData/Roaming/ZaloData/config.json");
             Directory.CreateDirectory(Path.GetDirectoryName(config));
             File.WriteAllText(config, text);
@@ -57,12 +51,21 @@ namespace DrateTra.Tests
         }
 
         [Fact]
-        public void ZaloRouteReplacesOnlyADefaultFolder()
+        public void ZaloRouteLinksDownloadsAndReplacesOnlyADefaultFolder()
         {
             StoreTests.Fresh();
             string before = "{\"lang\":\"vi\",\"new_zrf_path\":{\"path\":\"C:\\\\Users\\\\an\\\\Documents\\\\Zalo Received Files\",\"version\":1},\"z\":2}";
             string config = ZaloConfig(Store.Zalo(2), before);
             Downloads.Prepare(Store.Zalo(2));
+            // The profile's Downloads leads to the shared folder, and its log names that folder.
+            string home = Paths.Profile(Store.Zalo(2).ProfileName).Replace('\\', '/'), log = Path.Combine(home, "downloads-tro-vao.txt");
+            File.WriteAllText(Path.Combine(home, "Downloads/tu-zalo.txt"), "");
+            Assert.True(File.Exists(Path.Combine(Downloads.Folder, "tu-zalo.txt")));
+            Assert.Equal(Downloads.Folder, File.ReadAllText(log));
+            // A second start leaves the link as it is.
+            System.DateTime made = File.GetLastWriteTimeUtc(log);
+            Downloads.Prepare(Store.Zalo(2));
+            Assert.Equal(made, File.GetLastWriteTimeUtc(log));
             string folder = new JavaScriptSerializer().Serialize(Downloads.Folder);
             Assert.Equal("{\"lang\":\"vi\",\"new_zrf_path\":{\"path\":" + folder + ",\"version\":1},\"z\":2}", File.ReadAllText(config, Encoding.UTF8));
             Assert.Equal(before, File.ReadAllText(config + ".truoc-bean"));
