@@ -22,12 +22,6 @@ namespace Windows.Foundation
 
         public static IAsyncOperation<T> Failed<T>(Exception error) { return new Finished<T>(default(T), error); }
 
-        public static IAsyncOperation<T> Run<T>(Func<T> work)
-        {
-            try { return Done(work()); }
-            catch (Exception error) { return Failed<T>(error); }
-        }
-
         private sealed class Finished<T> : IAsyncOperation<T>
         {
             private readonly T result;
