@@ -1,4 +1,5 @@
-// Tags Cluega (Public), the script DrateTra ships inside itself. CluegaTags sends it twice on each
+// Stand-in for Tags Cluega (Public), the public tags script the product ships inside itself, which
+// this repository does not have: it only marks the page. CluegaTags sends it twice on each
 // connection, as a script for every new document and once into the page already open, so a
 // second run in the same document does nothing. It leaves its mark on the page, which a personal
 // script (window.__beanCluegaLoc) can build on.
