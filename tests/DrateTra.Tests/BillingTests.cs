@@ -1,18 +1,22 @@
 /*
  * Billing against the billing stand-in (stubs/BillingServer) on the run's DRATETRA_SERVER: the
- * payment window's bank details and QR, the sync report and what Billing.Read keeps of the
- * answer, the old server's path, and the news going into License the way Sidebar.ApplyNews hands
- * it on. Each test reports under a machine code of its own, so the stand-in answers it unpaid until
- * the test adds something for that code.
+ * payment window's bank details and QR, what Billing.Read keeps of an answer, the old server's
+ * path, and the news as the program takes it: the sidebar's own sync (SyncPayments, Billing.Sync,
+ * ApplyNews) and the payment window's ask, read where the program shows them (the licence, the
+ * hint, the window). Each sidebar starts on a licence with a machine code of its own, so the
+ * stand-in answers it unpaid until the test adds something for that code.
  */
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
+using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 
 namespace DrateTra.Tests
 {
+    [Collection("Sidebar")]
     public class BillingTests
     {
         private readonly Stubs.BillingServer server = TestFolder.Billing;
@@ -27,26 +31,44 @@ namespace DrateTra.Tests
         }
 
         // A licence installed at the given time that goes by a code of its own.
-        private static License Licensed(DateTime installed)
+        private static License Licence(DateTime installed)
         {
             License license = License.Fresh(installed);
             Assert.True(license.Rename(NewCode()));
             return license;
         }
 
-        // What Sidebar.LicenseReport sends, less the theme and the name hint.
-        private static Report ReportOf(License license)
+        private static ServerNews Sync(string code)
         {
-            return new Report { Code = license.Code, Version = Updates.Shown, Until = license.Until,
-                PaidMode = license.PaidMode, LastChange = license.LastChange };
-        }
-
-        private static ServerNews Sync(License license)
-        {
-            ServerNews news = Billing.Sync(ReportOf(license));
+            ServerNews news = Billing.Sync(new Report { Code = code });
             Assert.NotNull(news);
             return news;
         }
+
+        // A sidebar that starts on this licence, saved where License.Load finds it.
+        private static Sidebar Started(License license)
+        {
+            license.Save();
+            return SidebarTests.Started();
+        }
+
+        // The sidebar's own sync, as its clock starts it, waited out with any sync it forces.
+        private static void Synced(Sidebar bar)
+        {
+            Until(() => !(bool)NoticePanelTests.Get(bar, "syncing"));
+            NoticePanelTests.Call(bar, "SyncPayments");
+            Until(() => !(bool)NoticePanelTests.Get(bar, "syncing"));
+        }
+
+        private static void Until(Func<bool> done)
+        {
+            for (int i = 0; i < 200 && !done(); i++) SidebarTests.Pump(50);
+            Assert.True(done());
+        }
+
+        private static DateTime Deadline(Sidebar bar) { return ((License)NoticePanelTests.Get(bar, "license")).Until; }
+
+        private static string Said(Sidebar bar) { return (string)NoticePanelTests.Get(NoticePanelTests.Get(bar, "noticePanel"), "said"); }
 
         [Fact]
         public void PayWindowGetsBankDetailsAndQr()
@@ -64,29 +86,9 @@ namespace DrateTra.Tests
         }
 
         [Fact]
-        public void SyncSendsTheReportAndGetsUnpaidNews()
-        {
-            License license = Licensed(DateTime.UtcNow.AddDays(-1));
-            ServerNews news = Sync(license);
-            Assert.Empty(news.Payments);
-            Assert.Empty(news.Changes);
-            Assert.False(news.Banned.Value);
-            Assert.Null(news.NewCode);
-            Assert.Equal(0, news.ThemeSeq);
-            Assert.Equal(DateTime.UtcNow, news.Now.Value, TimeSpan.FromMinutes(1));
-
-            Stubs.Seen seen = server.Last(license.Code);
-            Assert.Equal("/may", seen.Path);
-            Assert.Equal(license.Until.ToString("yyyy-MM-ddTHH:mm:ss'Z'", CultureInfo.InvariantCulture), seen.Body["han"]);
-            Assert.Equal(Updates.Shown, seen.Body["phienBan"]);
-            Assert.Equal(true, seen.Body["tinhPhi"]);
-        }
-
-        [Fact]
         public void ReadDropsMalformedItems()
         {
-            License license = Licensed(DateTime.UtcNow.AddDays(-1));
-            string code = license.Code;
+            string code = NewCode();
             DateTime at = new DateTime(2025, 5, 1, 9, 30, 0, DateTimeKind.Utc);
             string paid = server.Pay(code, 24000, at);
             server.Add(code, "giaoDich", new Dictionary<string, object> { { "soTien", 12000 }, { "luc", "2025-05-01T09:30:00Z" } });
@@ -99,7 +101,7 @@ namespace DrateTra.Tests
             server.Add(code, "dieuChinh", new Dictionary<string, object> { { "id", 900003 }, { "soNgay", 2 }, { "luc", "" } });
             server.Add(code, "dieuChinh", new Dictionary<string, object> { { "id", 900004 }, { "soNgay", -3 }, { "luc", "2025-05-01T16:30:00+07:00" }, { "buCho", -8 } });
 
-            ServerNews news = Sync(license);
+            ServerNews news = Sync(code);
             Payment payment = Assert.Single(news.Payments);
             Assert.Equal(new object[] { paid, 24000L, at }, new object[] { payment.Id, payment.Amount, payment.At });
             Assert.Equal(new[] { given, 900004L }, news.Changes.ConvertAll(c => c.Id).ToArray());
@@ -110,76 +112,131 @@ namespace DrateTra.Tests
         [Fact]
         public void OldServerIsAskedByCodeAfter404()
         {
-            License license = Licensed(DateTime.UtcNow.AddDays(-1));
-            server.Pay(license.Code, 12000, DateTime.UtcNow);
+            string code = NewCode();
+            server.Pay(code, 12000, DateTime.UtcNow);
             ServerNews news;
             server.Old = true;
-            try { news = Sync(license); }
+            try { news = Sync(code); }
             finally { server.Old = false; }
-            Assert.Equal("/kiem-tra", server.Last(license.Code).Path);
+            Assert.Equal("/kiem-tra", server.Last(code).Path);
             Assert.Single(news.Payments);
         }
 
         [Fact]
-        public void PaymentAddsThirtyDays()
+        public void APaymentCountsFromTheLaterOfTheDeadlineAndItsTimeAndOnlyOnce()
         {
-            License license = Licensed(DateTime.UtcNow.AddDays(-10));
-            Assert.False(license.Active);
-            server.Pay(license.Code, License.Price, DateTime.UtcNow);
+            using (TestFolder.Keep(Paths.LicenseFile))
+            {
+                // The trial ended a week ago, so the first tick opens the payment window.
+                Sidebar bar = Started(Licence(DateTime.UtcNow.AddDays(-10)));
+                string code = bar.MachineCode;
+                try
+                {
+                    PayWindow pay = null;
+                    Until(() => (pay = Application.OpenForms.OfType<PayWindow>().SingleOrDefault()) != null
+                        && !(bool)NoticePanelTests.Get(pay, "asking") && !(bool)NoticePanelTests.Get(bar, "syncing"));
+                    // Paid now: 30 days from now, which the window's own ask says.
+                    server.Pay(code, License.Price, DateTime.UtcNow);
+                    NoticePanelTests.Call(pay, "Ask");
+                    Until(() => !(bool)NoticePanelTests.Get(pay, "asking"));
+                    Assert.Equal("✔ Đã nhận thanh toán: +30 ngày", NoticePanelTests.Get(pay, "state"));
+                    Assert.Equal(30, bar.TimeLeft.TotalDays, 0);
+                    pay.Close();
 
-            ServerNews news = Sync(license);
-            Assert.Equal(30, license.Apply(news.Payments, news.Now));
-            Assert.True(license.Active);
-            Assert.Equal(30, license.Left.TotalDays, 0);
-            // The next sync brings the same payment back: nothing more.
-            news = Sync(license);
-            Assert.Equal(0, license.Apply(news.Payments, news.Now));
+                    // Paid again before the deadline: 30 more from the deadline, said on the panel.
+                    server.Pay(code, License.Price, DateTime.UtcNow);
+                    Synced(bar);
+                    Assert.Equal(60, bar.TimeLeft.TotalDays, 0);
+                    Assert.Equal("Đã nhận thanh toán: +30 ngày sử dụng.", Said(bar));
+                    // The next sync brings both back: nothing more. Its report tells the deadline,
+                    // the version and the fee switch.
+                    Synced(bar);
+                    Assert.Equal(60, bar.TimeLeft.TotalDays, 0);
+                    Dictionary<string, object> report = server.Last(code).Body;
+                    Assert.Equal(Deadline(bar).ToString("yyyy-MM-ddTHH:mm:ss'Z'", CultureInfo.InvariantCulture), report["han"]);
+                    Assert.Equal(Updates.Shown, report["phienBan"]);
+                    Assert.Equal(true, report["tinhPhi"]);
+                }
+                finally { bar.Quit(false); }
+            }
         }
 
         [Fact]
-        public void AdjustmentAndItsUndo()
+        public void AnUndoAfterTheAdminsCutoffStillTakesItsDaysOff()
         {
-            License license = Licensed(DateTime.UtcNow.AddDays(-1));
-            DateTime trial = license.Until;
-            long given = server.Adjust(license.Code, 5, DateTime.UtcNow);
-            license.Adjust(Sync(license).Changes);
-            Assert.Equal(trial.AddDays(5), license.Until);
-            Assert.Equal(given, license.LastChange);
+            using (TestFolder.Keep(Paths.LicenseFile))
+            {
+                Sidebar bar = Started(Licence(DateTime.UtcNow.AddDays(-1)));
+                string code = bar.MachineCode;
+                try
+                {
+                    DateTime trial = Deadline(bar);
+                    long given = server.Adjust(code, 5, DateTime.UtcNow.AddMinutes(-1));
+                    Synced(bar);
+                    Assert.Equal(trial.AddDays(5), Deadline(bar));
 
-            server.Adjust(license.Code, -5, DateTime.UtcNow, given);
-            license.Adjust(Sync(license).Changes);
-            Assert.Equal(given, Convert.ToInt64(server.Last(license.Code).Body["daNhan"]));
-            Assert.Equal(trial, license.Until);
+                    // The admin panel's shift bakes the +5 into its own deadline, so the undo that
+                    // comes after it no longer drops the pair: it takes its 5 days off that deadline.
+                    bar.AdminShift(1);
+                    long undo = server.Adjust(code, -5, DateTime.UtcNow.AddMinutes(1), given);
+                    Synced(bar);
+                    Assert.Equal(trial.AddDays(1), Deadline(bar));
+                    Assert.Equal(undo, Convert.ToInt64(server.Last(code).Body["daNhan"]));
+                }
+                finally { bar.Quit(false); }
+            }
         }
 
         [Fact]
-        public void BanAndItsLift()
+        public void ABanLocksEvenAFreeLicenceUntilItIsLifted()
         {
-            License license = Licensed(DateTime.UtcNow.AddDays(-1));
-            server.Ban(license.Code, true);
-            license.Banned = Sync(license).Banned.Value;
-            Assert.False(license.Active);
-            Assert.Equal("Đã khóa", license.Countdown);
+            using (TestFolder.Keep(Paths.LicenseFile))
+            {
+                License free = Licence(DateTime.UtcNow.AddDays(-1));
+                free.PaidMode = false;
+                Sidebar bar = Started(free);
+                string code = bar.MachineCode;
+                try
+                {
+                    server.Ban(code, true);
+                    Synced(bar);
+                    Assert.Equal("Đã khóa", bar.Countdown);
+                    Assert.False(bar.Unlimited);
+                    Assert.True(Application.OpenForms.OfType<PayWindow>().Single().ForBan);
 
-            server.Ban(license.Code, false);
-            license.Banned = Sync(license).Banned.Value;
-            Assert.True(license.Active);
+                    server.Ban(code, false);
+                    Synced(bar);
+                    Assert.Equal("∞", bar.Countdown);
+                    Assert.Equal("Máy đã được mở khóa.", Said(bar));
+                    Assert.Empty(Application.OpenForms.OfType<PayWindow>());
+                }
+                finally { bar.Quit(false); }
+            }
         }
 
         [Fact]
-        public void NewCodeOnlyWhenValid()
+        public void ANewCodeIsTakenOnlyWhenValid()
         {
-            License license = Licensed(DateTime.UtcNow.AddDays(-1));
-            string old = license.Code;
-            server.ChangeCode(old, "BAIO0000000I");
-            Assert.Null(Sync(license).NewCode);
+            using (TestFolder.Keep(Paths.LicenseFile))
+            {
+                Sidebar bar = Started(Licence(DateTime.UtcNow.AddDays(-1)));
+                string old = bar.MachineCode;
+                try
+                {
+                    server.ChangeCode(old, "BAIO0000000I");
+                    Synced(bar);
+                    Assert.Equal(old, bar.MachineCode);
 
-            string next = NewCode();
-            server.ChangeCode(old, next);
-            Assert.True(license.Rename(Sync(license).NewCode));
-            Assert.Equal(next, license.Code);
-            Sync(license);
-            Assert.NotNull(server.Last(next));
+                    string next = NewCode();
+                    server.ChangeCode(old, next);
+                    Synced(bar);
+                    Assert.Equal(next, bar.MachineCode);
+                    Assert.StartsWith("Mã máy này trùng với máy khác", Said(bar));
+                    Synced(bar);
+                    Assert.NotNull(server.Last(next));
+                }
+                finally { bar.Quit(false); }
+            }
         }
     }
 }

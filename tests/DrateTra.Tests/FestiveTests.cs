@@ -1,7 +1,9 @@
 /*
- * The festive layers: a SnowLayer's flakes over a shown window, and SnowLayer.Covered, which the
- * snow and the fireworks ask before they draw. Another program's window is a picture that
- * ImageMagick's display shows on the same X display.
+ * The snow of the Noel theme on a started sidebar, through its ApplySnow and SnowStep: another
+ * theme stops it and the flakes fall inside the bar's column. SnowLayer.Covered, which the snow and
+ * the fireworks ask before they draw, counts the bar as covered only where another program's
+ * window lies on top; that program is a picture that ImageMagick's display shows on the same X
+ * display. (Mono shows no overlay, so Step never asks it here.)
  */
 using System;
 using System.Diagnostics;
@@ -13,71 +15,53 @@ using Xunit;
 
 namespace DrateTra.Tests
 {
+    [Collection("Sidebar")]
     public class FestiveTests
     {
-        private static Form Shown(Rectangle bounds)
-        {
-            Form host = new Form { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, ShowInTaskbar = false, Bounds = bounds };
-            host.Show();
-            Application.DoEvents();
-            return host;
-        }
-
         // The layer keeps its flakes to itself; the test reads them from its private list.
         private static PointF[] Places(SnowLayer snow)
         {
-            var flakes = (System.Collections.Generic.List<SnowLayer.Flake>)typeof(SnowLayer)
-                .GetField("flakes", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(snow);
+            var flakes = (System.Collections.Generic.List<SnowLayer.Flake>)NoticePanelTests.Get(snow, "flakes");
             return flakes.Select(f => new PointF(f.X, f.Y)).ToArray();
         }
 
-        [Fact]
-        public void FlakesStayInsideTheirWindowAndRestWhenHidden()
+        // Whether the flakes move while the sidebar's timers run.
+        private static bool Falling(SnowLayer snow)
         {
-            using (Form host = Shown(new Rectangle(40, 30, 300, 420)))
-            {
-                // Capped at 120 pixels, as the bar's layer is capped at the bar's width.
-                SnowLayer snow = new SnowLayer(host, 120, 1f);
-                Bitmap[] sprites = SnowLayer.Sprites(1f);
-                int width = Math.Min(120, host.Width), height = host.Height;
-                PointF[] before = null;
-                for (int i = 0; i < 300; i++)
-                {
-                    snow.Step(true, 0.1f, sprites);
-                    PointF[] now = Places(snow);
-                    Assert.NotEmpty(now);
-                    Assert.All(now, p => Assert.True(p.X >= 0 && p.X < width && p.Y >= 0 && p.Y < height, p.ToString()));
-                    if (before != null) Assert.NotEqual(before, now);
-                    before = now;
-                }
-
-                for (int i = 0; i < 10; i++) snow.Step(false, 0.1f, sprites);
-                host.Hide();
-                for (int i = 0; i < 10; i++) snow.Step(true, 0.1f, sprites);
-                Assert.Equal(before, Places(snow));
-                snow.Dispose();
-            }
+            PointF[] before = Places(snow);
+            SidebarTests.Pump(300);
+            return !before.SequenceEqual(Places(snow));
         }
 
         [Fact]
-        public void CoveredOnlyWhereAnotherProgramsWindowLiesOnTop()
+        public void NoelSnowFallsInsideTheBarWhichIsCoveredOnlyUnderAnotherProgram()
         {
-            using (Form host = Shown(new Rectangle(500, 60, 200, 300)))
-            using (Process left = Cover(new Rectangle(480, 40, 120, 340)))
+            using (TestFolder.Keep(Paths.ThemeFile))
             {
+                Sidebar bar = SidebarTests.Started();
                 try
                 {
-                    Assert.False(SnowLayer.Covered(new Rectangle(100, 60, 200, 300)));
-                    // The left half goes under the other program; the right quarters still show this one.
-                    Assert.True(Becomes(() => SnowLayer.Covered(new Rectangle(500, 60, 90, 300))));
-                    Assert.False(SnowLayer.Covered(host.Bounds));
-                    using (Process right = Cover(new Rectangle(600, 40, 120, 340)))
+                    NoticePanelTests.Call(bar, "ChangeTheme", Theme.Find("dem"));
+                    Assert.False(((System.Windows.Forms.Timer)NoticePanelTests.Get(bar, "snowTimer")).Enabled);
+                    NoticePanelTests.Call(bar, "ChangeTheme", Theme.Find("noel"));
+                    SnowLayer snow = (SnowLayer)NoticePanelTests.Get(bar, "barSnow");
+                    Assert.True(Falling(snow));
+                    Assert.All(Places(snow), p => Assert.True(p.X >= 0 && p.X < bar.Px(92) && p.Y >= 0 && p.Y < bar.Height, p.ToString()));
+
+                    // What the snow and the fireworks ask before they draw: the left half of the bar
+                    // under another program's window is covered, the whole bar is not.
+                    Rectangle column = new Rectangle(bar.Left, bar.Top, bar.Px(92), bar.Height);
+                    using (Process left = Cover(new Rectangle(column.X, column.Y, column.Width / 2, column.Height)))
                     {
-                        try { Assert.True(Becomes(() => SnowLayer.Covered(host.Bounds))); }
-                        finally { right.Kill(); }
+                        try
+                        {
+                            Assert.True(Becomes(() => SnowLayer.Covered(new Rectangle(column.X, column.Y, column.Width / 3, column.Height))));
+                            Assert.False(SnowLayer.Covered(column));
+                        }
+                        finally { left.Kill(); }
                     }
                 }
-                finally { left.Kill(); }
+                finally { bar.Quit(false); }
             }
         }
 

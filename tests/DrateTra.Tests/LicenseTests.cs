@@ -1,7 +1,8 @@
 /*
- * The licence rules of License.cs: the trial from install, how payments, admin deadlines and undo
- * changes move the deadline, the signed record and Load's answer to a wiped copy, and the forms of
- * the countdown. Load and Save use the licence file in the run's test folder (TestFolder).
+ * The licence rules of License.cs: the trial from install, what an admin deadline folds in, the
+ * signed record and Load's answer to a wiped copy, and the forms of the countdown (payments, undo
+ * changes and bans go through the sidebar in BillingTests). Load and Save use the licence file in
+ * the run's test folder (TestFolder).
  */
 using System;
 using System.Collections.Generic;
@@ -13,8 +14,6 @@ namespace DrateTra.Tests
     public class LicenseTests
     {
         private static readonly DateTime Day = new DateTime(2025, 3, 10, 8, 0, 0, DateTimeKind.Utc);
-        private static readonly List<Payment> NoPayments = new List<Payment>();
-        private static readonly List<Adjustment> NoChanges = new List<Adjustment>();
 
         private static Payment Paid(DateTime at) { return new Payment { Id = "GD-" + at.Ticks, Amount = License.Price, At = at }; }
 
@@ -31,14 +30,6 @@ namespace DrateTra.Tests
         }
 
         [Fact]
-        public void PaymentExtendsFromTheLaterOfDeadlineAndItsOwnTime()
-        {
-            // The trial ends on the 13th: paid on the 11th counts from the 13th, paid on the 20th from the 20th.
-            Assert.Equal(Day.AddDays(3 + 30), License.Compute(Day, DateTime.MinValue, DateTime.MinValue, new List<Payment> { Paid(Day.AddDays(1)) }, NoChanges));
-            Assert.Equal(Day.AddDays(10 + 30), License.Compute(Day, DateTime.MinValue, DateTime.MinValue, new List<Payment> { Paid(Day.AddDays(10)) }, NoChanges));
-        }
-
-        [Fact]
         public void AdminDeadlineFoldsInWhatCameBeforeIt()
         {
             DateTime adminAt = Day.AddDays(5), adminUntil = Day.AddDays(20);
@@ -46,19 +37,6 @@ namespace DrateTra.Tests
             var changes = new List<Adjustment> { new Adjustment { Id = 1, Days = 7, At = Day.AddDays(2) } };
             // Only the payment after adminAt counts, from the later of the 30th and the 16th.
             Assert.Equal(adminUntil.AddDays(30), License.Compute(Day, adminUntil, adminAt, payments, changes));
-        }
-
-        [Fact]
-        public void UndoCancelsItsTargetOnlyAfterTheCutoff()
-        {
-            var given = new Adjustment { Id = 1, Days = 10, At = Day.AddDays(1) };
-            var undo = new Adjustment { Id = 2, Days = -10, At = Day.AddDays(4), Cancels = 1 };
-            var changes = new List<Adjustment> { given, undo };
-            // No admin deadline: the pair drops out and the trial stays.
-            Assert.Equal(Day.AddDays(3), License.Compute(Day, DateTime.MinValue, DateTime.MinValue, NoPayments, changes));
-            // The admin deadline of the 3rd baked the +10 in, so the undo stands with its own -10.
-            DateTime adminUntil = Day.AddDays(30);
-            Assert.Equal(adminUntil.AddDays(-10), License.Compute(Day, adminUntil, Day.AddDays(3), NoPayments, changes));
         }
 
         [Fact]
@@ -116,9 +94,6 @@ namespace DrateTra.Tests
             free.PaidMode = false;
             Assert.Equal("∞", free.Countdown);
             Assert.True(free.Active);
-            free.Banned = true;
-            Assert.Equal("Đã khóa", free.Countdown);
-            Assert.False(free.Active);
         }
     }
 }

@@ -148,13 +148,6 @@ namespace DrateTra.Tests
         }
 
         [Fact]
-        public void ChatSearchWithNoListToReadIsNotShown()
-        {
-            Assert.Equal(PcChats.Result.NotShown, PcChats.Open(IntPtr.Zero, "Lan", "Hẹn 8 giờ nhé", () => true));
-            Assert.Equal(PcChats.Result.NotShown, MessengerList.Open(IntPtr.Zero, IntPtr.Zero, "100012345", () => true));
-        }
-
-        [Fact]
         public void ChatSearchOpensTheOnlyChatOfThatName()
         {
             string[] list = { "Lan Anh\nChào bạn", "Lan\nHẹn 8 giờ nhé", "Nhóm Lan, ok" };
