@@ -45,25 +45,25 @@ namespace DrateTra.Tests
             return news;
         }
 
-        // A sidebar that starts on this licence, saved where License.Load finds it.
-        private static Sidebar Started(License license)
+        // A test on a sidebar that starts on this licence, saved where License.Load finds it; the
+        // licence file is put back after.
+        private static void OnSidebar(License license, Action<Sidebar> test)
         {
-            license.Save();
-            return SidebarTests.Started();
+            using (TestFolder.Keep(Paths.LicenseFile))
+            {
+                license.Save();
+                Sidebar bar = SidebarTests.Started();
+                try { test(bar); }
+                finally { bar.Quit(false); }
+            }
         }
 
         // The sidebar's own sync, as its clock starts it, waited out with any sync it forces.
         private static void Synced(Sidebar bar)
         {
-            Until(() => !(bool)NoticePanelTests.Get(bar, "syncing"));
+            SidebarTests.Until(() => !(bool)NoticePanelTests.Get(bar, "syncing"));
             NoticePanelTests.Call(bar, "SyncPayments");
-            Until(() => !(bool)NoticePanelTests.Get(bar, "syncing"));
-        }
-
-        private static void Until(Func<bool> done)
-        {
-            for (int i = 0; i < 200 && !done(); i++) SidebarTests.Pump(50);
-            Assert.True(done());
+            SidebarTests.Until(() => !(bool)NoticePanelTests.Get(bar, "syncing"));
         }
 
         private static DateTime Deadline(Sidebar bar) { return ((License)NoticePanelTests.Get(bar, "license")).Until; }
@@ -125,118 +125,98 @@ namespace DrateTra.Tests
         [Fact]
         public void APaymentCountsFromTheLaterOfTheDeadlineAndItsTimeAndOnlyOnce()
         {
-            using (TestFolder.Keep(Paths.LicenseFile))
-            {
-                // The trial ended a week ago, so the first tick opens the payment window.
-                Sidebar bar = Started(Licence(DateTime.UtcNow.AddDays(-10)));
-                string code = bar.MachineCode;
-                try
+            // The trial ended a week ago, so the first tick opens the payment window.
+            OnSidebar(Licence(DateTime.UtcNow.AddDays(-10)), bar =>
                 {
-                    PayWindow pay = null;
-                    Until(() => (pay = Application.OpenForms.OfType<PayWindow>().SingleOrDefault()) != null
-                        && !(bool)NoticePanelTests.Get(pay, "asking") && !(bool)NoticePanelTests.Get(bar, "syncing"));
-                    // Paid now: 30 days from now, which the window's own ask says.
-                    server.Pay(code, License.Price, DateTime.UtcNow);
-                    NoticePanelTests.Call(pay, "Ask");
-                    Until(() => !(bool)NoticePanelTests.Get(pay, "asking"));
-                    Assert.Equal("✔ Đã nhận thanh toán: +30 ngày", NoticePanelTests.Get(pay, "state"));
-                    Assert.Equal(30, bar.TimeLeft.TotalDays, 0);
-                    pay.Close();
+                string code = bar.MachineCode;
+                PayWindow pay = null;
+                SidebarTests.Until(() => (pay = Application.OpenForms.OfType<PayWindow>().SingleOrDefault()) != null
+                    && !(bool)NoticePanelTests.Get(pay, "asking") && !(bool)NoticePanelTests.Get(bar, "syncing"));
+                // Paid now: 30 days from now, which the window's own ask says.
+                server.Pay(code, License.Price, DateTime.UtcNow);
+                NoticePanelTests.Call(pay, "Ask");
+                SidebarTests.Until(() => !(bool)NoticePanelTests.Get(pay, "asking"));
+                Assert.Equal("✔ Đã nhận thanh toán: +30 ngày", NoticePanelTests.Get(pay, "state"));
+                Assert.Equal(30, bar.TimeLeft.TotalDays, 0);
+                pay.Close();
 
-                    // Paid again before the deadline: 30 more from the deadline, said on the panel.
-                    server.Pay(code, License.Price, DateTime.UtcNow);
-                    Synced(bar);
-                    Assert.Equal(60, bar.TimeLeft.TotalDays, 0);
-                    Assert.Equal("Đã nhận thanh toán: +30 ngày sử dụng.", Said(bar));
-                    // The next sync brings both back: nothing more. Its report tells the deadline,
-                    // the version and the fee switch.
-                    Synced(bar);
-                    Assert.Equal(60, bar.TimeLeft.TotalDays, 0);
-                    Dictionary<string, object> report = server.Last(code).Body;
-                    Assert.Equal(Deadline(bar).ToString("yyyy-MM-ddTHH:mm:ss'Z'", CultureInfo.InvariantCulture), report["han"]);
-                    Assert.Equal(Updates.Shown, report["phienBan"]);
-                    Assert.Equal(true, report["tinhPhi"]);
-                }
-                finally { bar.Quit(false); }
-            }
+                // Paid again before the deadline: 30 more from the deadline, said on the panel.
+                server.Pay(code, License.Price, DateTime.UtcNow);
+                Synced(bar);
+                Assert.Equal(60, bar.TimeLeft.TotalDays, 0);
+                Assert.Equal("Đã nhận thanh toán: +30 ngày sử dụng.", Said(bar));
+                // The next sync brings both back: nothing more. Its report tells the deadline, the
+                // version and the fee switch.
+                Synced(bar);
+                Assert.Equal(60, bar.TimeLeft.TotalDays, 0);
+                Dictionary<string, object> report = server.Last(code).Body;
+                Assert.Equal(Deadline(bar).ToString("yyyy-MM-ddTHH:mm:ss'Z'", CultureInfo.InvariantCulture), report["han"]);
+                Assert.Equal(Updates.Shown, report["phienBan"]);
+                Assert.Equal(true, report["tinhPhi"]);
+            });
         }
 
         [Fact]
         public void AnUndoAfterTheAdminsCutoffStillTakesItsDaysOff()
         {
-            using (TestFolder.Keep(Paths.LicenseFile))
-            {
-                Sidebar bar = Started(Licence(DateTime.UtcNow.AddDays(-1)));
-                string code = bar.MachineCode;
-                try
+            OnSidebar(Licence(DateTime.UtcNow.AddDays(-1)), bar =>
                 {
-                    DateTime trial = Deadline(bar);
-                    long given = server.Adjust(code, 5, DateTime.UtcNow.AddMinutes(-1));
-                    Synced(bar);
-                    Assert.Equal(trial.AddDays(5), Deadline(bar));
+                string code = bar.MachineCode;
+                DateTime trial = Deadline(bar);
+                long given = server.Adjust(code, 5, DateTime.UtcNow.AddMinutes(-1));
+                Synced(bar);
+                Assert.Equal(trial.AddDays(5), Deadline(bar));
 
-                    // The admin panel's shift bakes the +5 into its own deadline, so the undo that
-                    // comes after it no longer drops the pair: it takes its 5 days off that deadline.
-                    bar.AdminShift(1);
-                    long undo = server.Adjust(code, -5, DateTime.UtcNow.AddMinutes(1), given);
-                    Synced(bar);
-                    Assert.Equal(trial.AddDays(1), Deadline(bar));
-                    Assert.Equal(undo, Convert.ToInt64(server.Last(code).Body["daNhan"]));
-                }
-                finally { bar.Quit(false); }
-            }
+                // The admin panel's shift bakes the +5 into its own deadline, so the undo that comes
+                // after it no longer drops the pair: it takes its 5 days off that deadline.
+                bar.AdminShift(1);
+                long undo = server.Adjust(code, -5, DateTime.UtcNow.AddMinutes(1), given);
+                Synced(bar);
+                Assert.Equal(trial.AddDays(1), Deadline(bar));
+                Assert.Equal(undo, Convert.ToInt64(server.Last(code).Body["daNhan"]));
+            });
         }
 
         [Fact]
         public void ABanLocksEvenAFreeLicenceUntilItIsLifted()
         {
-            using (TestFolder.Keep(Paths.LicenseFile))
-            {
-                License free = Licence(DateTime.UtcNow.AddDays(-1));
-                free.PaidMode = false;
-                Sidebar bar = Started(free);
-                string code = bar.MachineCode;
-                try
+            License free = Licence(DateTime.UtcNow.AddDays(-1));
+            free.PaidMode = false;
+            OnSidebar(free, bar =>
                 {
-                    server.Ban(code, true);
-                    Synced(bar);
-                    Assert.Equal("Đã khóa", bar.Countdown);
-                    Assert.False(bar.Unlimited);
-                    Assert.True(Application.OpenForms.OfType<PayWindow>().Single().ForBan);
+                string code = bar.MachineCode;
+                server.Ban(code, true);
+                Synced(bar);
+                Assert.Equal("Đã khóa", bar.Countdown);
+                Assert.False(bar.Unlimited);
+                Assert.True(Application.OpenForms.OfType<PayWindow>().Single().ForBan);
 
-                    server.Ban(code, false);
-                    Synced(bar);
-                    Assert.Equal("∞", bar.Countdown);
-                    Assert.Equal("Máy đã được mở khóa.", Said(bar));
-                    Assert.Empty(Application.OpenForms.OfType<PayWindow>());
-                }
-                finally { bar.Quit(false); }
-            }
+                server.Ban(code, false);
+                Synced(bar);
+                Assert.Equal("∞", bar.Countdown);
+                Assert.Equal("Máy đã được mở khóa.", Said(bar));
+                Assert.Empty(Application.OpenForms.OfType<PayWindow>());
+            });
         }
 
         [Fact]
         public void ANewCodeIsTakenOnlyWhenValid()
         {
-            using (TestFolder.Keep(Paths.LicenseFile))
-            {
-                Sidebar bar = Started(Licence(DateTime.UtcNow.AddDays(-1)));
-                string old = bar.MachineCode;
-                try
+            OnSidebar(Licence(DateTime.UtcNow.AddDays(-1)), bar =>
                 {
-                    server.ChangeCode(old, "BAIO0000000I");
-                    Synced(bar);
-                    Assert.Equal(old, bar.MachineCode);
+                string old = bar.MachineCode;
+                server.ChangeCode(old, "BAIO0000000I");
+                Synced(bar);
+                Assert.Equal(old, bar.MachineCode);
 
-                    string next = NewCode();
-                    server.ChangeCode(old, next);
-                    Synced(bar);
-                    Assert.Equal(next, bar.MachineCode);
-                    Assert.StartsWith("Mã máy này trùng với máy khác", Said(bar));
-                    Synced(bar);
-                    Assert.NotNull(server.Last(next));
-                }
-                finally { bar.Quit(false); }
-            }
+                string next = NewCode();
+                server.ChangeCode(old, next);
+                Synced(bar);
+                Assert.Equal(next, bar.MachineCode);
+                Assert.StartsWith("Mã máy này trùng với máy khác", Said(bar));
+                Synced(bar);
+                Assert.NotNull(server.Last(next));
+            });
         }
     }
 }

@@ -3,6 +3,7 @@
  * folder, and a Zalo window's profile gets its Downloads linked there (through cmd.exe's mklink)
  * and its config.json the folder only where it held a default one.
  */
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
@@ -63,7 +64,7 @@ namespace DrateTra.Tests
             Assert.True(File.Exists(Path.Combine(Downloads.Folder, "tu-zalo.txt")));
             Assert.Equal(Downloads.Folder, File.ReadAllText(log));
             // A second start leaves the link as it is.
-            System.DateTime made = File.GetLastWriteTimeUtc(log);
+            DateTime made = File.GetLastWriteTimeUtc(log);
             Downloads.Prepare(Store.Zalo(2));
             Assert.Equal(made, File.GetLastWriteTimeUtc(log));
             string folder = new JavaScriptSerializer().Serialize(Downloads.Folder);

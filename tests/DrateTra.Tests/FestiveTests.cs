@@ -9,7 +9,6 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -42,7 +41,7 @@ namespace DrateTra.Tests
                 try
                 {
                     NoticePanelTests.Call(bar, "ChangeTheme", Theme.Find("dem"));
-                    Assert.False(((System.Windows.Forms.Timer)NoticePanelTests.Get(bar, "snowTimer")).Enabled);
+                    Assert.False(((Timer)NoticePanelTests.Get(bar, "snowTimer")).Enabled);
                     NoticePanelTests.Call(bar, "ChangeTheme", Theme.Find("noel"));
                     SnowLayer snow = (SnowLayer)NoticePanelTests.Get(bar, "barSnow");
                     Assert.True(Falling(snow));
@@ -55,7 +54,7 @@ namespace DrateTra.Tests
                     {
                         try
                         {
-                            Assert.True(Becomes(() => SnowLayer.Covered(new Rectangle(column.X, column.Y, column.Width / 3, column.Height))));
+                            SidebarTests.Until(() => SnowLayer.Covered(new Rectangle(column.X, column.Y, column.Width / 3, column.Height)));
                             Assert.False(SnowLayer.Covered(column));
                         }
                         finally { left.Kill(); }
@@ -68,18 +67,6 @@ namespace DrateTra.Tests
         private static Process Cover(Rectangle r)
         {
             return Process.Start("display", "-size " + r.Width + "x" + r.Height + " -geometry +" + r.X + "+" + r.Y + " xc:gray");
-        }
-
-        // The other program's window shows up a moment after it starts.
-        private static bool Becomes(Func<bool> check)
-        {
-            Stopwatch waited = Stopwatch.StartNew();
-            while (!check())
-            {
-                if (waited.Elapsed.TotalSeconds > 15) return false;
-                Thread.Sleep(100);
-            }
-            return true;
         }
     }
 }

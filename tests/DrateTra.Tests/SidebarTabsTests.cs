@@ -156,14 +156,16 @@ namespace DrateTra.Tests
                 Call(bar, "Select", pc);
                 string advice = Get<string>(bar, "notice");
                 Assert.EndsWith("xóa tab này rồi thêm lại bằng nút +.", advice);
-                Bitmap with = Page(bar);
-                Call(bar, "Say", null, false);
-                Bitmap without = Page(bar);
-                // The rows the message changes on the page span all its lines but the last's height.
                 int top = -1, bottom = -1;
-                for (int y = 0; y < with.Height; y++)
-                    for (int x = bar.Px(92); x < with.Width; x++)
-                        if (with.GetPixel(x, y) != without.GetPixel(x, y)) { if (top < 0) top = y; bottom = y; break; }
+                using (Bitmap with = Page(bar))
+                {
+                    Call(bar, "Say", null, false);
+                    // The rows the message changes on the page span all its lines but the last's height.
+                    using (Bitmap without = Page(bar))
+                        for (int y = 0; y < with.Height; y++)
+                            for (int x = bar.Px(92); x < with.Width; x++)
+                                if (with.GetPixel(x, y) != without.GetPixel(x, y)) { if (top < 0) top = y; bottom = y; break; }
+                }
                 using (Font small = new Font("Segoe UI", 8.5f))
                 {
                     Size need = TextRenderer.MeasureText(advice, small, new Size(bar.Width - bar.Px(132), 0),

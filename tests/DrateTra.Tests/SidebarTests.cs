@@ -42,6 +42,13 @@ namespace DrateTra.Tests
             while (DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(10); }
         }
 
+        // Runs the timers until the check holds, for at most ten seconds.
+        internal static void Until(Func<bool> done)
+        {
+            for (int i = 0; i < 200 && !done(); i++) Pump(50);
+            Assert.True(done());
+        }
+
         // Drags with a held button from one screen point to another, then lets go.
         static void Drag(Action begin, Point from, Point to)
         {
