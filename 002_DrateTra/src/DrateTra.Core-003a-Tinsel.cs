@@ -456,6 +456,9 @@ namespace DrateTra {
       if (river != null) {
         g.Restore(river);
         DrawRiverReflections(g, lay.RiverRect, dt);
+      } else {
+        // With no river to draw in, pending reflections are dropped, as for a river too small.
+        reflections.Clear();
       }
     }
 

@@ -3,7 +3,8 @@
  * theme stops it and the flakes fall inside the bar's column. SnowLayer.Covered, which the snow and
  * the fireworks ask before they draw, counts the bar as covered only where another program's
  * window lies on top; that program is a picture that ImageMagick's display shows on the same X
- * display. (Mono shows no overlay, so Step never asks it here.)
+ * display. (Mono shows no overlay, so Step never asks it here.) A burst over a window too short for
+ * the river still fades out, so the fireworks run out of work.
  */
 using System;
 using System.Diagnostics;
@@ -61,6 +62,27 @@ namespace DrateTra.Tests
                     }
                 }
                 finally { bar.Quit(false); }
+            }
+        }
+
+        [Fact]
+        public void ABurstOverAWindowTooShortForTheRiverFadesOut()
+        {
+            // The stand-in host gives no window its bounds, so Launch and Step never fire here: the
+            // burst and the frames go in through the layer's own Explode and StepFireworks.
+            BachDangLayout lay = BachDang.Measure(400, 165, false, 1f);
+            Assert.False(lay.Valid);
+            using (Form host = new Form())
+            using (FireworkLayer fireworks = new FireworkLayer(host, 0, false, 1f, new Random(1)))
+            using (Bitmap frame = new Bitmap(400, 165))
+            using (Graphics g = Graphics.FromImage(frame))
+            {
+                NoticePanelTests.Call(fireworks, "Explode", 200f, 80f, new[] { Color.Gold }, false, false);
+                Assert.True(fireworks.HasWork);
+                // Ten seconds of frames; no spark lives past 2.1 s.
+                for (int i = 0; i < 200 && fireworks.HasWork; i++)
+                    NoticePanelTests.Call(fireworks, "StepFireworks", g, 400, 165, 0.05f, false, lay);
+                Assert.False(fireworks.HasWork);
             }
         }
 
