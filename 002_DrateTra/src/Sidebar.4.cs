@@ -1112,7 +1112,7 @@ namespace DrateTra
                     return;
                 }
                 looking = true;
-                nint window = account.PageWindow, page = account.PageWindow;
+                nint window = account.Window, page = account.PageWindow;
                 ThreadPool.QueueUserWorkItem(delegate
                 {
                     PcChats.Result result =
