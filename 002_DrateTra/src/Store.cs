@@ -413,10 +413,10 @@ namespace DrateTra {
                 // An added web tab's name rides on its apps.txt line instead of names.txt.
                 var builtIn = a.Kind == Kind.Web && !a.BuiltIn;
                 if (!builtIn) names.Add(a.Key + "=" + a.Name);
-                // The first field written is ProfileName, not Key. Built-in accounts land here
-                // only when their profile differs from the default.
+                // The first field written is the Key, which Load reads back. Built-in accounts land
+                // here only when their profile differs from the default.
                 if (builtIn || a.ProfileName != a.DefaultProfile) {        // added tabs AND accounts on another profile
-                    apps.Add(a.ProfileName + "|" + a.Name.Replace('|', '/') + "|" + a.Url);
+                    apps.Add(a.Key + "|" + a.Name.Replace('|', '/') + "|" + a.Url);
                 }
             }
             File.WriteAllLines(Paths.NamesFile, names.ToArray(), Encoding.UTF8);

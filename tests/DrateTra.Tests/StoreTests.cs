@@ -48,6 +48,8 @@ namespace DrateTra.Tests
             zalo.WindowSize = new Size(900, 700);
             Account web = Account.Web("web20250101120000", "Tele|gram", "https://web.telegram.org/", false);
             web.BrowserId = "chrome";
+            // On a profile other than its default, the tab still comes back under its own key.
+            web.ProfileName = "webkhac";
             Account pc = Account.Pc("pc1", "Ghi chú", @"C:\Apps\Notes.exe");
             list[0].Maximized = true;
             Store.Save(new List<Account> { web, zalo, list[0], Store.Lark(Store.NextLarkNumber(list)), pc });
