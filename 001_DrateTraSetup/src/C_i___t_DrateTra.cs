@@ -306,6 +306,14 @@ namespace DrateTraSetup
                     + Path.Combine(Folder, "Data") + "\" 2>nul & rmdir \"" + Folder + "\" 2>nul")
                 { UseShellExecute = false, CreateNoWindow = true,
                   WorkingDirectory = Path.GetTempPath() });
+            else
+            {
+                // Run from the setup file: nothing holds the uninstaller copy, so it goes now, and
+                // the Data and install folders with it when they are empty.
+                Delete(uninstall);
+                foreach (string folder in new[] { Path.Combine(Folder, "Data"), Folder })
+                    if (Directory.Exists(folder) && Directory.GetFileSystemEntries(folder).Length == 0) Directory.Delete(folder);
+            }
             return 0;
         }
 
