@@ -112,8 +112,9 @@ namespace DrateTra
                 clockText = showTime.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
                 if (elapsed60 < 5.5)
                 {
-                    // Same rhythm as the countdown exit: hold the clock long enough to read.
-                    dimFade = (float)Math.Min(1.0, (now - modeStarted).TotalSeconds / 0.35);
+                    // Same rhythm as the countdown exit: hold the clock long enough to read. The
+                    // veil keeps the full strength it started at.
+                    dimFade = 1f;
                     // Example: 0.2 s past the hour the text is at 0.2 / 0.45 ≈ 0.44 opacity. A
                     // celebration that starts up to 3 s late shows the text at full opacity at
                     // once.
