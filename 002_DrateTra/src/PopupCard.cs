@@ -69,7 +69,7 @@ namespace DrateTra
         // Mo trang chat admin bang trinh duyet mac dinh
         public static void OpenAdminPage()
         {
-            try { Process.Start(AdminChat); }
+            try { Process.Start(ChatUrl); }
             catch (Exception e) { MessageBox.Show("Không mở được:\n" + e.Message + "\n\nNhắn Facebook " + AdminName, "DrateTra Messenger"); }
         }
 
