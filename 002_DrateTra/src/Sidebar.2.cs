@@ -282,6 +282,7 @@ namespace DrateTra
             m.Items.Add("Chép đường dẫn thư mục tải về", null, delegate { CopyDownloadFolder(); });   // Lark cannot be pointed there from outside
             m.Items.Add("Liên hệ admin…", null, delegate { ContactAdmin(); });
             m.Items.Add("Kiểm tra cập nhật… (đang dùng " + Updates.Shown + ")", null, delegate { CheckForUpdate(true); });
+            m.Closed += delegate { BeginInvoke(new MethodInvoker(m.Dispose)); };   // after the clicked item's handler
             m.Show(from, at, ToolStripDropDownDirection.AboveLeft);
         }
         void CopyDownloadFolder()
