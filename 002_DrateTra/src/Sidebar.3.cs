@@ -519,6 +519,8 @@ namespace DrateTra
                 menu.Items.Add("Reset cửa sổ (nếu app đơ)…", null, (s, x) => ResetWindow(a));
             }
 
+            // Freed once closed, after the clicked item's handler has run.
+            menu.Closed += (s, x) => BeginInvoke(new MethodInvoker(menu.Dispose));
             menu.Show(this, at);
         }
 
@@ -591,6 +593,7 @@ namespace DrateTra
                 menu.Items.Add("Thêm lại Zalo chính (tài khoản đang có trên máy)", null, (s, x) => RestoreMainZalo());
             menu.Items.Add("Thêm trang web nhắn tin…", null, (s, x) => AddApp());
             menu.Items.Add("Thêm ứng dụng trên máy (.exe)…", null, (s, x) => AddProgramFromPicker());
+            menu.Closed += (s, x) => BeginInvoke(new MethodInvoker(menu.Dispose));
             return menu;
         }
 
