@@ -398,7 +398,15 @@ namespace DrateTra
             if (front != IntPtr.Zero && byPid.TryGetValue(Win.PidOf(front), out frontOwner))
             {
                 if (!Popups.Match(front, frontOwner))
-                    Win.ShowWindow(front, !frontOwner.Embedded && front == frontOwner.Window ? 6 : 0);
+                {
+                    bool main = !frontOwner.Embedded && front == frontOwner.Window;
+                    // Another big window put away here is recorded for Unlock, as in the sweep
+                    // below, which skips it once it is hidden.
+                    Rectangle bounds = Win.Bounds(front);
+                    Win.ShowWindow(front, main ? 6 : 0);
+                    if (!main && bounds.Width >= 380 && bounds.Height >= 480 && !hiddenByLock.Contains(front))
+                        hiddenByLock.Add(front);
+                }
                 Win.SetForegroundWindow(Handle);
             }
 
