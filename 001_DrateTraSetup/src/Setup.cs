@@ -147,14 +147,14 @@ namespace DrateTraSetup
                     StringComparison.OrdinalIgnoreCase);
                 // The desktop shortcut is recreated only if it already exists, so an update keeps
                 // the user's earlier choice.
-                string display = Path.Combine(Desktop, Name + ".lnk");
+                string desktopShortcut = Path.Combine(Desktop, Name + ".lnk");
                 // The old exe can stay locked briefly after its process exits, so this tries up to
                 // 20 times with 500 ms pauses (19 sleeps, about 9.5 s) and rethrows on the last
                 // failure.
                 for (int attempt = 1; ; attempt++)
                     try
                     {
-                        if (current) Install(File.Exists(display));
+                        if (current) Install(File.Exists(desktopShortcut));
                         else CopyApp(target);
                         break;
                     }
@@ -347,10 +347,10 @@ namespace DrateTraSetup
                 }
                 // Erasing is best effort here: files that still fail to delete are skipped and the
                 // method still returns true.
-                foreach (string tenCu in new[] { xoa, Path.Combine(DataRoot, "avatar") })
+                foreach (string folder in new[] { xoa, Path.Combine(DataRoot, "avatar") })
                 {
-                    if (Directory.Exists(tenCu))
-                        Erase(new DirectoryInfo(tenCu));
+                    if (Directory.Exists(folder))
+                        Erase(new DirectoryInfo(folder));
                 }
 
                 // Chỉ tệp dữ liệu ở gốc DataRoot.
