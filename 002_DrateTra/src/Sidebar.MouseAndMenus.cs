@@ -76,9 +76,9 @@ namespace DrateTra
                 // derived: the tab was closed by the user, or it has no usable window yet and was
                 // launched under 25 seconds ago.
                 string line = notice;
-                // A bad notice uses a color with red channel ClickMost and green and blue 30;
+                // A bad notice uses a color with red channel 200 and green and blue 30;
                 // every other line uses the theme accent.
-                Color lineColor = noticeBad ? Color.FromArgb(ClickMost, 30, 30) : t.Accent;
+                Color lineColor = noticeBad ? Color.FromArgb(200, 30, 30) : t.Accent;
                 if (line == null && active != null && !locked)
                 {
                     if (active.ClosedByUser) line = active.Name + " đã đóng. Bấm vào tab để mở lại.";

@@ -350,7 +350,7 @@ namespace DrateTra
                 catch (IOException) { }                               // still held, keep trying
                 catch (UnauthorizedAccessException) { }
                 Application.DoEvents();
-                System.Threading.Thread.Sleep(ClickMost);
+                System.Threading.Thread.Sleep(200);
             }
             return false;
         }

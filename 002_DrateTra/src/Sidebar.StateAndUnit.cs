@@ -29,13 +29,10 @@ namespace DrateTra
         /// <summary>The back key's slot in the hotkey file, a name no account key takes.</summary>
         const string BackSlot = "ve-tab-truoc";
         const string BackName = "Về tab liền trước";
-        // These take the values their uses read: a wait between tries and the red of a bad notice
-        // line (200), the guide's margin (10) and its polling (1000 ms), the lid's height (15).
+        /// <summary>The longest a press may last and still count as a click, in ms.</summary>
         const int ClickMost = 200;
         /// <summary>Minutes between two automatic update checks.</summary>
         const int CheckMinutes = 15;
-        const int WebPopupSeconds = 10;
-        const int ZaloPopupWait = 1000;
         /// <summary>How long a tab must be held before it lifts to be dragged.</summary>
         const int LiftAfterMs = 400;
         /// <summary>Free memory a new tab needs, in GB.</summary>

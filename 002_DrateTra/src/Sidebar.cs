@@ -83,14 +83,14 @@ namespace DrateTra {
             }
             if (lid == null) lid = roofs[i] = new Overlay();
 
-            // The lid is inset S(7) on each side. It is never narrower than S(CheckMinutes). The
+            // The lid is inset S(7) on each side. It is never narrower than S(15). The
             // snowcap style rises S(5) above the window's top edge, while tinsel starts at the
             // edge.
             Rectangle b = Win.VisibleBounds(window);
             bool tinsel = Theme.Current.NewYear;
             Rectangle area = tinsel
-                ? new Rectangle(b.X + S(7), b.Y, Math.Max(S(CheckMinutes), b.Width - S(14)), S(9))
-                : new Rectangle(b.X + S(7), b.Y - S(5), Math.Max(S(CheckMinutes), b.Width - S(14)), S(CheckMinutes));
+                ? new Rectangle(b.X + S(7), b.Y, Math.Max(S(15), b.Width - S(14)), S(9))
+                : new Rectangle(b.X + S(7), b.Y - S(5), Math.Max(S(15), b.Width - S(14)), S(15));
             bool fresh;
             Graphics g = lid.Canvas(area.Size, out fresh);
             // The canvas is only redrawn when `Canvas` reports a new surface, for example after
@@ -135,7 +135,7 @@ namespace DrateTra {
                 releasedAt = DateTime.Now;
                 // A press held longer than 200 ms counts as a drag. A quicker press-and-release is
                 // a click.
-                lastDrag = (releasedAt - heldSince).TotalMilliseconds > 200;
+                lastDrag = (releasedAt - heldSince).TotalMilliseconds > ClickMost;
             }
             held = now;
             // Size changes made during a drag are saved once, only after the button is up, and not
@@ -502,7 +502,7 @@ namespace DrateTra {
                 if (License.FreshInstall) File.WriteAllText(Paths.GuideFile, "");
                 if (!File.Exists(Paths.GuideFile)) return;
             } catch (IOException) { return; } catch (UnauthorizedAccessException) { return; }
-            var wait = new Timer(); wait.Interval = ZaloPopupWait;
+            var wait = new Timer(); wait.Interval = 1000;
             wait.Tick += delegate {
                 if (closing) { wait.Stop(); wait.Dispose(); return; }
                 // Waits, without stopping, until the sidebar is unlocked, not busy, in its normal
@@ -539,7 +539,7 @@ namespace DrateTra {
             // The tabs spot is at least S(40) tall and at most the tabs area, so it also shows
             // with no tabs.
             int tabsH = Math.Max(S(40), Math.Min(TabsArea.Height, accounts.Count * TabHeight));
-            spots.Add(new GuideSpot(RectangleToScreen(new Rectangle(S(5), TabsArea.Top, BarWidth - S(WebPopupSeconds), tabsH)), false,
+            spots.Add(new GuideSpot(RectangleToScreen(new Rectangle(S(5), TabsArea.Top, BarWidth - S(10), tabsH)), false,
                 Color.FromArgb(95, 211, 155), "Tài khoản", "Bấm để chuyển. Chuột phải:\nđổi tên, ảnh, phím tắt"));
             spots.Add(new GuideSpot(RectangleToScreen(new Rectangle((BarWidth - S(34)) / 2, PlusArea.Top + S(4), S(34), S(34))), false,
                 Color.FromArgb(110, 193, 255), "Thêm mới", "Thêm Zalo hoặc trang web"));
@@ -553,7 +553,7 @@ namespace DrateTra {
                 new Rectangle(p.X + S(4), p.Y + S(4), p.Width - S(8), System.Math.Max(S(60), p.Height - S(70))), true,
                 Color.FromArgb(181, 156, 255), "Thông báo mới",
                 "Thông báo Zalo, Messenger, Lark và Cluega" + (noticeCollapsed ? "\nBấm dải này để mở ra" : ""));
-            dayBar.Want = unit.Top + unit.Height * 54 / HitTab;
+            dayBar.Want = unit.Top + unit.Height * 54 / 100;
             dayBar.Wide = true;
             var gear = new GuideSpot(noticePanel.RectangleToScreen(noticePanel.GearArea), true,
                 Color.FromArgb(79, 209, 197), "Cài đặt", "Chia đôi Zalo, tiện ích,\nthông báo");
