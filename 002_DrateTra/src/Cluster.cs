@@ -150,7 +150,7 @@ namespace DrateTra
                 changed = true;
                 Win.SetWindowLong(h, ExStyle, want);
                 // Without this nothing actually happens, and the window keeps its button.
-                Win.SetWindowPos(h, IntPtr.Zero, 0, 0, 0, 0, 0x0001 | 0x0002 | 0x0004 | 0x0010 | 0x0020);
+                Win.SetWindowPos(h, IntPtr.Zero, 0, 0, 0, 0, Win.NOSIZE | Win.NOMOVE | Win.NOZORDER | Win.NOACTIVATE | 0x0020);
             }
             // The owner is compared on its own and written only when it differs.
             if (Win.GetWindow(h, 4) != owner)

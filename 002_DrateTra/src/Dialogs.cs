@@ -506,7 +506,7 @@ static class Dialogs {
 
         protected override void WndProc(ref Message m) {
             // WM_SYSCOMMAND with SC_KEYMENU
-            if (m.Msg == 0x0112 && (m.WParam.ToInt32() & 0xFFF0) == 0xF100) return;
+            if (m.Msg == Win.WM_SYSCOMMAND && (m.WParam.ToInt32() & 0xFFF0) == 0xF100) return;
             base.WndProc(ref m);
         }
     }

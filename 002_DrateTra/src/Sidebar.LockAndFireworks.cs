@@ -350,14 +350,15 @@ namespace DrateTra
             // window.
             foreach (nint window in hiddenByLock)
                 if (Win.IsWindow(window))
-                    Win.ShowWindow(window, 8);
+                    Win.ShowWindow(window, Win.SW_SHOWNA);
             hiddenByLock.Clear();
 
             // A popup goes back to its saved spot only if it is still off screen, so one the user
             // has already brought back is not moved again.
             foreach (KeyValuePair<nint, Point> home in popupHomes)
                 if (Win.IsWindow(home.Key) && Win.OffScreen(home.Key))
-                    Win.SetWindowPos(home.Key, IntPtr.Zero, home.Value.X, home.Value.Y, 0, 0, 21u);
+                    Win.SetWindowPos(home.Key, IntPtr.Zero, home.Value.X, home.Value.Y, 0, 0,
+                        Win.NOSIZE | Win.NOZORDER | Win.NOACTIVATE);
             popupHomes.Clear();
 
             unlockBox.Clear();
@@ -403,7 +404,7 @@ namespace DrateTra
                     // Another big window put away here is recorded for Unlock, as in the sweep
                     // below, which skips it once it is hidden.
                     Rectangle bounds = Win.Bounds(front);
-                    Win.ShowWindow(front, main ? 6 : 0);
+                    Win.ShowWindow(front, main ? Win.SW_MINIMIZE : Win.SW_HIDE);
                     if (!main && bounds.Width >= 380 && bounds.Height >= 480 && !hiddenByLock.Contains(front))
                         hiddenByLock.Add(front);
                 }
@@ -421,7 +422,7 @@ namespace DrateTra
                 // Hides each account's visible host window and marks the account as away.
                 if (account.Host != null && Win.IsWindowVisible(account.Host.Handle))
                 {
-                    Win.ShowWindow(account.Host.Handle, 0);
+                    Win.ShowWindow(account.Host.Handle, Win.SW_HIDE);
                     account.Away = true;
                 }
             }
@@ -454,7 +455,8 @@ namespace DrateTra
                     // Moves the popup 200 px past the right edge of the whole virtual screen and
                     // keeps its Y.
                     Win.SetWindowPos(window, IntPtr.Zero,
-                        SystemInformation.VirtualScreen.Right + 200, bounds.Y, 0, 0, 21u);
+                        SystemInformation.VirtualScreen.Right + 200, bounds.Y, 0, 0,
+                        Win.NOSIZE | Win.NOZORDER | Win.NOACTIVATE);
                 }
                 else if (showing)
                 {
@@ -463,7 +465,7 @@ namespace DrateTra
                     // 400x500 is recorded, but 300x600 fails the width test and stays hidden after
                     // unlock.
                     bool big = Win.IsIconic(window) || bounds.Width >= 380 && bounds.Height >= 480;
-                    Win.ShowWindow(window, 0);
+                    Win.ShowWindow(window, Win.SW_HIDE);
                     if (big && !hiddenByLock.Contains(window))
                         hiddenByLock.Add(window);
                 }

@@ -389,10 +389,10 @@ namespace DrateTra
             int right = SystemInformation.VirtualScreen.Right + 200;
             // A hidden window is moved off-screen while still hidden and only then shown without
             // activation, so it never flashes on screen; Math.Max keeps Y from going negative.
-            if (!IsWindowVisible(h)) { Cluster.Hide(h); SetWindowPos(h, new IntPtr(1), right, Math.Max(0, Bounds(h).Y), 0, 0, NOSIZE | NOACTIVATE | 0x0400); ShowWindow(h, 8); }
+            if (!IsWindowVisible(h)) { Cluster.Hide(h); SetWindowPos(h, new IntPtr(1), right, Math.Max(0, Bounds(h).Y), 0, 0, NOSIZE | NOACTIVATE | 0x0400); ShowWindow(h, SW_SHOWNA); }
             // Minimized or maximized windows are restored first, so the move below applies to a
             // normal-state rectangle.
-            if (IsIconic(h) || IsZoomed(h)) ShowWindow(h, 4);
+            if (IsIconic(h) || IsZoomed(h)) ShowWindow(h, SW_SHOWNOACTIVATE);
             // new IntPtr(1) sends the window to the bottom; 0x0400 skips the position-changing
             // notification, so the window gets no chance to adjust the move.
             SetWindowPos(h, new IntPtr(1), right, Math.Max(0, Bounds(h).Y), 0, 0, NOSIZE | NOACTIVATE | 0x0400);
