@@ -81,7 +81,7 @@ namespace DrateTra
             return null;
         }
 
-        // Each label is sized to its words and aims at the spot's Want height (its middle when
+        // Each label is sized to its words and aims at the spot's AimY height (its middle when
         // unset); Under puts the label below that height instead of around it. The heading's
         // block (logo, heading, how to close) aims a quarter down the words area. Blocks that
         // share columns would overlap when at the same height: those on one side always, and
@@ -95,7 +95,7 @@ namespace DrateTra
                 GuideSpot s = spots[i];
                 Size words = Words(s);
                 Rectangle spot = Local(s.Area);
-                int aim = s.Want != 0 ? s.Want - origin.Y : spot.Y + spot.Height / 2;
+                int aim = s.AimY != 0 ? s.AimY - origin.Y : spot.Y + spot.Height / 2;
                 int y = s.Under ? aim : aim - words.Height / 2;
                 int x = s.Right ? area.Right - S(24) - words.Width : area.Left + S(24);
                 boxes[i] = new Rectangle(x, y, words.Width, words.Height);

@@ -1,6 +1,6 @@
 /*
  * Holds one screen spot a new user is guided to: its rectangle, text-direction flags, color, title
- * and detail; the constructor leaves Wide, Under and Want at their defaults.
+ * and detail; the constructor leaves Wide, Under and AimY at their defaults.
  */
 using System.Drawing;
 
@@ -11,7 +11,7 @@ namespace DrateTra
     {
         public Rectangle Area;            // toa do man hinh
         public bool Right, Wide, Under;   // huong chu dan
-        public int Want;
+        public int AimY;
         public string Title, Detail;
         public Color Color;
 

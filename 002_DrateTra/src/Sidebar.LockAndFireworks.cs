@@ -16,7 +16,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Threading;
-using System.Windows.Automation;
 using System.Windows.Forms;
 
 namespace DrateTra
@@ -882,7 +881,7 @@ namespace DrateTra
             /// mine pairs a key with app names. owners is filled on the worker thread, then handed
             /// to TakeToasts on the UI thread.
             /// </summary>
-            public List<System.Collections.Generic.KeyValuePair<string, List<string>>> mine;
+            public List<KeyValuePair<string, List<string>>> mine;
             public Dictionary<string, string> owners;
             public Sidebar owner;
 
@@ -897,8 +896,7 @@ namespace DrateTra
                     found = WinToasts.Read(
                         delegate(string app, string id)
                         {
-                            foreach (System.Collections.Generic.KeyValuePair<string, List<string>>
-                                     entry in mine)
+                            foreach (KeyValuePair<string, List<string>> entry in mine)
                                 if (entry.Value.Contains(Plain(app)))
                                 {
                                     owners[id ?? ""] = entry.Key;
@@ -934,7 +932,7 @@ namespace DrateTra
             public Account account;
             public ZaloList row;
 
-            public void Tick(object sender, System.EventArgs e)
+            public void Tick(object sender, EventArgs e)
             {
                 tries++;
                 // The click is wanted only while the sidebar is open, unlocked and still showing
@@ -945,55 +943,22 @@ namespace DrateTra
                 // The list is read only when this account's window is the one docked.
                 ZaloList now = ready && owner.docked == account.Window
                     ? ZaloList.Capture(account.Window) : null;
-                int index = now == null ? -1 : now.Locate(row);
-                if (index >= 0)
-                    Sidebar.ClickZalo(account.Window, 120, index + 24);
+                int top = now == null ? -1 : now.Locate(row);
+                if (top >= 0)
+                    ClickZalo(account.Window, 120, top + 24);
                 else if (now != null && tries == 3)
-                    Sidebar.ClickZaloMessages(account.Window);
+                    ClickZaloMessages(account.Window);
                 // Keeps ticking until the row is found, conditions change, or 8 tries have passed.
-                if (index < 0 && ready && tries < 8)
+                if (top < 0 && ready && tries < 8)
                     return;
                 // Every path that gets past the return above ends the wait and frees its timer.
                 wait.Stop(); wait.Dispose();
                 // The hint appears only when the list could be read 8 times and never held the
                 // row.
-                if (index < 0 && ready)
+                if (top < 0 && ready)
                     owner.noticePanel.Hint(
                         "Không thấy đoạn chat này trong danh sách Zalo\n"
                         + "nên chỉ mở tab Zalo.");
-            }
-        }
-
-        private sealed partial class ZaloListWait
-        {
-            public List<nint> before;
-            public int tries;
-            public System.Windows.Forms.Timer wait;
-            public Sidebar owner;
-            public Account account;
-            public Browser browser;
-        }
-
-        /// <summary>Picks the account's summary notice that has no chat row.</summary>
-        private sealed class SummaryMatch
-        {
-            public Account account;
-
-            public bool Matches(Notice x)
-            {
-                // Needs all three: the same account key, a summary notice and no chat row.
-                return x.Key == account.Key && x.Summary && x.Row == null;
-            }
-        }
-
-        /// <summary>Picks the notices of one account.</summary>
-        private sealed class KeyMatch
-        {
-            public Account account;
-
-            public bool Matches(Notice x)
-            {
-                return x.Key == account.Key;
             }
         }
 
@@ -1001,14 +966,12 @@ namespace DrateTra
         private sealed class PcChatSearch
         {
             /// <summary>
-            /// mine is this search's ticket. A newer search changes owner.pcSearch, so StillWanted
+            /// ticket is this search's number. A newer search changes owner.chatSearch, so StillWanted
             /// turns false for older ones.
             /// </summary>
-            public int mine, waited, looked;
+            public int ticket, waited, looked;
             public bool looking;
             public System.Windows.Forms.Timer wait;
-            public System.Action stop;
-            public System.Func<bool> wanted;
             public Sidebar owner;
             public Account account;
             public string chat, words;
@@ -1021,18 +984,18 @@ namespace DrateTra
 
             public bool StillWanted()
             {
-                return mine == owner.pcSearch && !owner.closing && !owner.locked
+                return ticket == owner.chatSearch && !owner.closing && !owner.locked
                     && object.ReferenceEquals(owner.active, account);
             }
 
-            public void Tick(object sender, System.EventArgs e)
+            public void Tick(object sender, EventArgs e)
             {
                 // Skips ticks while a worker pass runs, so two reads never overlap.
                 if (looking)
                     return;
-                if (!wanted())
+                if (!StillWanted())
                 {
-                    stop();
+                    StopWaiting();
                     return;
                 }
                 nint window = account.Window;
@@ -1040,7 +1003,7 @@ namespace DrateTra
                 if (owner.docked != window || !Win.Usable(window))
                 {
                     if (++waited > 40)
-                        stop();
+                        StopWaiting();
                     return;
                 }
                 looking = true;
@@ -1049,19 +1012,19 @@ namespace DrateTra
                 ThreadPool.QueueUserWorkItem(delegate
                 {
                     PcChats.Result result =
-                        PcChats.Open(window, chat, words, wanted);
+                        PcChats.Open(window, chat, words, StillWanted);
                     try
                     {
                         owner.BeginInvoke((MethodInvoker)delegate
                         {
                             looking = false;
-                            if (!wanted())
+                            if (!StillWanted())
                                 return;
                             // A NotShown result is retried, so the search gets three passes in
                             // all. Any other result ends it at once.
                             if (result == PcChats.Result.NotShown && ++looked < 3)
                                 return;
-                            stop();
+                            StopWaiting();
                             // Only NotShown and Twins tell the user anything; other results end
                             // without a hint.
                             if (result == PcChats.Result.NotShown)
@@ -1082,11 +1045,9 @@ namespace DrateTra
         /// <summary>The same search for one chat id in a page's chat list.</summary>
         private sealed class PageChatSearch
         {
-            public int mine, waited, looked;
+            public int ticket, waited, looked;
             public bool looking;
             public System.Windows.Forms.Timer wait;
-            public System.Action stop;
-            public System.Func<bool> wanted;
             public Sidebar owner;
             public Account account;
             public string id;
@@ -1099,17 +1060,17 @@ namespace DrateTra
 
             public bool StillWanted()
             {
-                return mine == owner.pcSearch && !owner.closing && !owner.locked
+                return ticket == owner.chatSearch && !owner.closing && !owner.locked
                     && object.ReferenceEquals(owner.active, account);
             }
 
-            public void Tick(object sender, System.EventArgs e)
+            public void Tick(object sender, EventArgs e)
             {
                 if (looking)
                     return;
-                if (!wanted())
+                if (!StillWanted())
                 {
-                    stop();
+                    StopWaiting();
                     return;
                 }
                 // Waits until the page window exists and the account's window is docked and
@@ -1118,7 +1079,7 @@ namespace DrateTra
                     || !Win.Usable(account.Window))
                 {
                     if (++waited > 40)
-                        stop();
+                        StopWaiting();
                     return;
                 }
                 looking = true;
@@ -1126,18 +1087,18 @@ namespace DrateTra
                 ThreadPool.QueueUserWorkItem(delegate
                 {
                     PcChats.Result result =
-                        MessengerList.Open(window, page, id, wanted);
+                        MessengerList.Open(window, page, id, StillWanted);
                     try
                     {
                         owner.BeginInvoke((MethodInvoker)delegate
                         {
                             looking = false;
-                            if (!wanted())
+                            if (!StillWanted())
                                 return;
                             // A NotShown result is retried, so the search gets four passes in all.
                             if (result == PcChats.Result.NotShown && ++looked < 4)
                                 return;
-                            stop();
+                            StopWaiting();
                             // Every result except Done shows the same hint.
                             if (result != PcChats.Result.Done)
                                 owner.noticePanel.Hint(

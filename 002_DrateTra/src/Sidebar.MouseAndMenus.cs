@@ -12,18 +12,6 @@ using System.Drawing;
 using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
-using Font = System.Drawing.Font;
-using HorizontalAlignment = System.Windows.Forms.HorizontalAlignment;
-using Keys = System.Windows.Forms.Keys;
-using Message = System.Windows.Forms.Message;
-using Padding = System.Windows.Forms.Padding;
-using Point = System.Drawing.Point;
-using Rectangle = System.Drawing.Rectangle;
-using Size = System.Drawing.Size;
-using ContextMenuStrip = System.Windows.Forms.ContextMenuStrip;
-using ToolStripItem = System.Windows.Forms.ToolStripItem;
-using ToolStripMenuItem = System.Windows.Forms.ToolStripMenuItem;
-using ToolStripSeparator = System.Windows.Forms.ToolStripSeparator;
 
 namespace DrateTra
 {
@@ -529,12 +517,10 @@ namespace DrateTra
             ToolStripMenuItem item = new ToolStripMenuItem("Theme");
             foreach (Theme t in Theme.All)
             {
-                // Each handler captures its own theme through this local.
-                var pick = t;
-                ToolStripMenuItem one = new ToolStripMenuItem(pick.Name, null, (s, x) => ChangeTheme(pick));
+                ToolStripMenuItem one = new ToolStripMenuItem(t.Name, null, (s, x) => ChangeTheme(t));
                 // The check mark compares by reference, so it relies on Theme.Current being one of
                 // the Theme.All instances.
-                one.Checked = ReferenceEquals(pick, Theme.Current);
+                one.Checked = ReferenceEquals(t, Theme.Current);
                 item.DropDownItems.Add(one);
             }
 
@@ -869,7 +855,7 @@ namespace DrateTra
                 Store.Save(accounts);
 
                 Closer.Close(new List<Account> { a });
-                a.Window = System.IntPtr.Zero;
+                a.Window = IntPtr.Zero;
                 Invalidate();
             }
             finally
@@ -932,7 +918,7 @@ namespace DrateTra
                 // Pids, window, away, closed and unread state are cleared whether or not the app
                 // exited.
                 a.Pids = new List<int>();
-                a.Window = System.IntPtr.Zero;
+                a.Window = IntPtr.Zero;
                 a.Away = a.ClosedByUser = false;
                 a.ClearUnread();
             }
@@ -953,7 +939,7 @@ namespace DrateTra
 
             // Until something else sets LaunchedAt, DrawWelcome's 25-second launching check treats
             // the launch as long past.
-            a.LaunchedAt = System.DateTime.MinValue;
+            a.LaunchedAt = DateTime.MinValue;
             Select(a);
         }
     }

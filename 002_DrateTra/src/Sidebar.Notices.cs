@@ -228,14 +228,14 @@ namespace DrateTra
         }
         void ChangeNotice(bool collapsed, bool half)
         {
-            Rectangle held = welcome || Win.Usable(docked) ? Unit() : Bounds;
+            Rectangle unit = welcome || Win.Usable(docked) ? Unit() : Bounds;
             noticeCollapsed = collapsed;
             noticeHalf = half;
             noticeFolded = false;
             Directory.CreateDirectory(Paths.Root);
             File.WriteAllText(Paths.NoticeFile, collapsed ? (half ? "thu-nua" : "thu") : (half ? "nua" : "mo"));
             if (maximized) Reflow();
-            else if (held.Right >= Screen.FromControl(this).WorkingArea.Right) ApplyUnit(held, Edges.None, false);
+            else if (unit.Right >= Screen.FromControl(this).WorkingArea.Right) ApplyUnit(unit, Edges.None, false);
             else Reflow();                                 // settle the chat window too
             LayoutNotice(); LayoutGrips();
             noticePanel.Invalidate();
@@ -374,14 +374,14 @@ namespace DrateTra
             if (!Gate(a)) return;
             IntPtr popup = StillShowing(n) ? n.Popup : IntPtr.Zero;
             bool clickInto = a.Kind == Kind.LarkApp && (n.Chat != null || popup != IntPtr.Zero);
-            ZaloList zOnly = n.Row;
-            if (popup != IntPtr.Zero && !clickInto && zOnly == null) ClickPopup(popup);
+            ZaloList zaloRow = n.Row;
+            if (popup != IntPtr.Zero && !clickInto && zaloRow == null) ClickPopup(popup);
             string chat = n.Chat, sent = n.Text;
             DismissNotice(n);
             foreach (Notice x in Notices.FindAll(x => x.Key == a.Key)) DismissNotice(x);   // the account's other notices go with it
             Select(a);
             if (clickInto) OpenLarkChat(a, chat, popup);
-            if (zOnly != null) OpenZaloChat(a, zOnly);
+            if (zaloRow != null) OpenZaloChat(a, zaloRow);
             if (a.Kind == Kind.PcApp && chat != null)
                 OpenPcChat(a, chat, sent);
             if (a.Kind == Kind.Web && a.IsMessenger && chat != null) OpenMessengerChat(a, chat);
@@ -462,8 +462,8 @@ namespace DrateTra
         // A notification on the account standing in front of you is what the window itself shows, so it isn't kept
         bool Viewing(Account a)
         {
-            bool front = ReferenceEquals(a, active) && (IntPtr)docked == a.Window
-                || partner != IntPtr.Zero && (IntPtr)partner == a.Window;
+            bool front = ReferenceEquals(a, active) && docked == a.Window
+                || partner != IntPtr.Zero && partner == a.Window;
             if (!front || welcome || locked || docked == IntPtr.Zero || WindowState == FormWindowState.Minimized) return false;
             IntPtr f = Win.GetForegroundWindow();
             return f == docked || partner != IntPtr.Zero && f == partner || f == Handle || f == noticePanel.Handle;

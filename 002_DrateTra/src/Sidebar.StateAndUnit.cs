@@ -107,7 +107,7 @@ namespace DrateTra
         readonly Timer popupTimer = new Timer();
         readonly Dictionary<string, ZaloList> zaloSeen = new Dictionary<string, ZaloList>();
         bool readingToasts;
-        int pcSearch;
+        int chatSearch;
 
         // Snow, lids and fireworks.
         readonly Timer snowTimer = new Timer();

@@ -261,9 +261,8 @@ namespace DrateTra
         void AddExtensionItems(ContextMenuStrip m)
         {
             ToolStripMenuItem item = new ToolStripMenuItem("Tiện ích");
-            foreach (Account web in accounts.FindAll(x => x.Kind == Kind.Web))
+            foreach (Account a in accounts.FindAll(x => x.Kind == Kind.Web))
             {
-                Account a = web;
                 ToolStripMenuItem one = new ToolStripMenuItem(a.Name);
                 if (a.BuiltIn)
                 {
@@ -500,7 +499,7 @@ namespace DrateTra
             if (locked) return;
             List<ReadJob> jobs = new List<ReadJob>();
             // Reading the main account's name may take OCR: once every 30 s at most.
-            bool name = mainZaloName == null && (DateTime.Now - nameTriedAt).TotalSeconds >= 30;
+            bool readName = mainZaloName == null && (DateTime.Now - nameTriedAt).TotalSeconds >= 30;
             foreach (Account a in accounts)
             {
                 bool zalo = a.IsZalo && Win.Usable(a.Window), page = a.Kind == Kind.Web && Win.IsWindow(a.PageWindow);
@@ -509,7 +508,7 @@ namespace DrateTra
                 {
                     Key = a.Key, Kind = a.Kind, IsZalo = a.IsZalo, Window = a.Window, PageWindow = a.PageWindow,
                     TakeAvatar = zalo && a.AutoAvatar == null,
-                    TakeZaloName = zalo && name && a.Kind == Kind.ZaloDefault,
+                    TakeZaloName = zalo && readName && a.Kind == Kind.ZaloDefault,
                     TakeFavicon = page && a.AutoAvatar == null,
                     UseChatCount = page && a.IsMessenger
                 });
@@ -701,7 +700,7 @@ namespace DrateTra
         /// </summary>
         void NameChat(Account a, string id, string said)
         {
-            Notice summary = Notices.Find(new SummaryMatch { account = a }.Matches);
+            Notice summary = Notices.Find(x => x.Key == a.Key && x.Summary && x.Row == null);
             if (summary == null || summary.Seen)
             {
                 summary = new Notice { Key = a.Key, Summary = true, Text = said };
@@ -854,9 +853,7 @@ namespace DrateTra
 
         void OpenPcChat(Account a, string chat, string sent)
         {
-            PcChatSearch s = new PcChatSearch { mine = ++pcSearch, owner = this, account = a, chat = chat, words = sent, wait = new Timer() };
-            s.wanted = s.StillWanted;
-            s.stop = s.StopWaiting;
+            PcChatSearch s = new PcChatSearch { ticket = ++chatSearch, owner = this, account = a, chat = chat, words = sent, wait = new Timer() };
             s.wait.Interval = 300;
             s.wait.Tick += s.Tick;
             s.wait.Start();
@@ -864,9 +861,7 @@ namespace DrateTra
 
         void OpenMessengerChat(Account a, string chat)
         {
-            PageChatSearch s = new PageChatSearch { mine = ++pcSearch, owner = this, account = a, id = chat, wait = new Timer() };
-            s.wanted = s.StillWanted;
-            s.stop = s.StopWaiting;
+            PageChatSearch s = new PageChatSearch { ticket = ++chatSearch, owner = this, account = a, id = chat, wait = new Timer() };
             s.wait.Interval = 300;
             s.wait.Tick += s.Tick;
             s.wait.Start();

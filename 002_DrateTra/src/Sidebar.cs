@@ -52,18 +52,18 @@ namespace DrateTra {
         // The frost sits on the docked window, its split partner, the bar and
         // the notice panel.
         void LayoutRoofs() {
-            bool fresh = Theme.Current.NewYear;
+            bool newYear = Theme.Current.NewYear;
             // A switch between the two festive styles throws away every lid, so each one is built
             // again in the other style.
-            if (fresh != roofWasNewYear) {
-                roofWasNewYear = fresh;
+            if (newYear != roofWasNewYear) {
+                roofWasNewYear = newYear;
                 for (int i = 0; i < roofs.Length; i++)
                     if (roofs[i] != null) { roofs[i].Dispose(); roofs[i] = null; }
             }
             // `caps` lets lids show at all. `live` also needs the tabs to be open, so the bar and
             // panel keep their lids while locked or on the welcome page, but the docked windows
             // don't.
-            bool caps = (Theme.Current.Noel || fresh) && !closing && !unitMinimized && Visible && WindowState == FormWindowState.Normal;
+            bool caps = (Theme.Current.Noel || newYear) && !closing && !unitMinimized && Visible && WindowState == FormWindowState.Normal;
             bool live = caps && !locked && !welcome;
             // Slots: 0 the docked window (not while it plays video), 1 the split partner, 2 the
             // bar itself, 3 the notice panel. A zero handle hides that slot's lid.
@@ -549,12 +549,12 @@ namespace DrateTra {
             // The rest is the notice panel, only while it's on screen.
             if (!noticePanel.Visible) return spots;
             Rectangle p = noticePanel.Bounds;
-            var dayBar = new GuideSpot(
-                new Rectangle(p.X + S(4), p.Y + S(4), p.Width - S(8), System.Math.Max(S(60), p.Height - S(70))), true,
+            var noticeList = new GuideSpot(
+                new Rectangle(p.X + S(4), p.Y + S(4), p.Width - S(8), Math.Max(S(60), p.Height - S(70))), true,
                 Color.FromArgb(181, 156, 255), "Thông báo mới",
                 "Thông báo Zalo, Messenger, Lark và Cluega" + (noticeCollapsed ? "\nBấm dải này để mở ra" : ""));
-            dayBar.Want = unit.Top + unit.Height * 54 / 100;
-            dayBar.Wide = true;
+            noticeList.AimY = unit.Top + unit.Height * 54 / 100;
+            noticeList.Wide = true;
             var gear = new GuideSpot(noticePanel.RectangleToScreen(noticePanel.GearArea), true,
                 Color.FromArgb(79, 209, 197), "Cài đặt", "Chia đôi Zalo, tiện ích,\nthông báo");
             var clock = new GuideSpot(noticePanel.RectangleToScreen(noticePanel.ClockArea), true,
@@ -564,10 +564,10 @@ namespace DrateTra {
             // underneath and the clock takes the higher slot.
             bool sameRow = Math.Abs(gear.Area.Y - clock.Area.Y) < S(12);
             gear.Under = !sameRow;
-            (sameRow ? gear : clock).Want = unit.Bottom - S(150);
-            (sameRow ? clock : gear).Want = unit.Bottom - S(76);
+            (sameRow ? gear : clock).AimY = unit.Bottom - S(150);
+            (sameRow ? clock : gear).AimY = unit.Bottom - S(76);
 
-            spots.Add(dayBar);
+            spots.Add(noticeList);
             spots.Add(gear);
             spots.Add(clock);
             return spots;
@@ -685,11 +685,11 @@ namespace DrateTra {
             if (PreviewMessage(ref m)) return;
 
             if (m.Msg == Win.WM_MOUSEACTIVATE) {
-                var screen = PointToClient(Cursor.Position);
-                int zone = HitTest(screen);
+                var client = PointToClient(Cursor.Position);
+                int zone = HitTest(client);
                 // When a click lands on zones −1 or 1 or on a resize edge, `LeaveFocus` may answer
                 // the activation itself and end handling here.
-                if (zone == -1 || zone == 1 || EdgesAt(screen) != Edges.None) {
+                if (zone == -1 || zone == 1 || EdgesAt(client) != Edges.None) {
                     if (LeaveFocus(ref m)) return;
                 }
             }
@@ -800,11 +800,8 @@ namespace DrateTra {
             // Tabs of kind ZaloOtherUser get no hotkey entry.
             var accs = accounts.FindAll(delegate(Account x) { return x.Kind != Kind.ZaloOtherUser; });
             if (accs.Count > 0) item.DropDownItems.Add(new ToolStripSeparator());
-            foreach (Account a in accs) {
-                // Each menu delegate captures its own account.
-                Account acc = a;
-                item.DropDownItems.Add(HotkeyEntry(acc.Name + "…", acc.Key, delegate { AssignHotkey(acc); }));
-            }
+            foreach (Account a in accs)
+                item.DropDownItems.Add(HotkeyEntry(a.Name + "…", a.Key, delegate { AssignHotkey(a); }));
             return item;
         }
 

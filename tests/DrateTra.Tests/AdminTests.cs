@@ -34,7 +34,7 @@ namespace DrateTra.Tests
             Rectangle button = (Rectangle)NoticePanelTests.Get(bar, "AboutArea");
             NoticePanelTests.Click(bar, new Point(button.X + button.Width / 2, button.Y + button.Height / 2));
             AboutWindow guide = Application.OpenForms.OfType<AboutWindow>().Single();
-            // Four on the bar, three on the panel: the day bar, the gear and the clock.
+            // Four on the bar, three on the panel: the notice list, the gear and the clock.
             List<GuideSpot> spots = (List<GuideSpot>)NoticePanelTests.Get(guide, "spots");
             Assert.Equal(7, spots.Count);
             Assert.Equal(7, ((Rectangle[])NoticePanelTests.Get(guide, "labels")).Count(r => !r.IsEmpty));
