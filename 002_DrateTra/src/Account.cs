@@ -22,7 +22,7 @@ namespace DrateTra
         public bool IsZalo { get { return Kind == Kind.ZaloDefault || Kind == Kind.ZaloProfile || Kind == Kind.ZaloOtherUser; } }
         public bool IsNative { get { return Kind != Kind.Web; } }
 
-        public System.Collections.Generic.List<int> Pids = new System.Collections.Generic.List<int>();
+        public List<int> Pids = new List<int>();
         public IntPtr Window = IntPtr.Zero;
         public DateTime LaunchedAt = DateTime.MinValue; // lần cuối mở
 

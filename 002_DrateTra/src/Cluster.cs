@@ -22,7 +22,7 @@ namespace DrateTra
 
         // handle → PID at the time we changed it. A top-level process can close its window and
         // the same IntPtr can be reused; the PID stops a stale record reaching another window.
-        static readonly Dictionary<IntPtr, State> changed = new Dictionary<IntPtr, State>();
+        static readonly Dictionary<IntPtr, State> records = new Dictionary<IntPtr, State>();
 
         class State
         {
@@ -32,7 +32,7 @@ namespace DrateTra
             /// Holds only the AppWindow bit of the original extended style, so it is either 0 or
             /// AppWindow.
             /// </summary>
-            public int Always;
+            public int AppWindowBit;
             public bool Joined;
             // When the window was last hidden from the taskbar.
             public DateTime TabHiddenAt = DateTime.MinValue;
@@ -42,7 +42,7 @@ namespace DrateTra
         static State Find(IntPtr h)
         {
             State s;
-            if (!changed.TryGetValue(h, out s)) return null;
+            if (!records.TryGetValue(h, out s)) return null;
             if (Win.PidOf(h) != s.Pid) return null;   // recycled, and the old record is stale
             return s;
         }
@@ -55,22 +55,22 @@ namespace DrateTra
         public static bool HadAppWindow(IntPtr h)
         {
             State s = Find(h);
-            return s != null && s.Always != 0;
+            return s != null && s.AppWindowBit != 0;
         }
 
         // Every joined window we can still identify; stale records are dropped on the way.
         public static List<IntPtr> Joined()
         {
-            List<IntPtr> h = new List<IntPtr>();
+            List<IntPtr> joined = new List<IntPtr>();
             // The loop runs over a copy of the keys because stale records are removed while it
             // runs.
-            foreach (IntPtr k in new List<IntPtr>(changed.Keys))
+            foreach (IntPtr k in new List<IntPtr>(records.Keys))
             {
                 State s = Find(k);
-                if (s == null) { changed.Remove(k); continue; }   // recycled or destroyed
-                if (s.Joined) h.Add(k);
+                if (s == null) { records.Remove(k); continue; }   // recycled or destroyed
+                if (s.Joined) joined.Add(k);
             }
-            return h;
+            return joined;
         }
 
         public static void Join(IntPtr h, IntPtr bar)
@@ -93,9 +93,9 @@ namespace DrateTra
 
             // Always rewrite, owner included.
             bool changed = Apply(h, s.Owner, ToolWindow);
-            // changed is a local flag here, not the dictionary: true when Apply wrote anything or
-            // the window was just unjoined. With nothing changed, a call 10 s after the last hide
-            // returns early, while one at 31 s hides the button again.
+            // changed is true when Apply wrote anything or the window was just unjoined. With
+            // nothing changed, a call 10 s after the last hide returns early, while one at 31 s
+            // hides the button again.
             if (s.Joined) { s.Joined = false; Version++; changed = true; }
 
             // Remove the taskbar button again when something changed; otherwise at most once per
@@ -111,11 +111,11 @@ namespace DrateTra
             State s = Find(h);
             // The record is dropped before the hung check, so a hung window is forgotten and never
             // restored later.
-            changed.Remove(h);
+            records.Remove(h);
             // A hung window is left alone.
             if (s == null || Win.IsHungAppWindow(h)) return;
             // ToolWindow is cleared and only the recorded AppWindow bit is set back.
-            Apply(h, s.Owner, s.Always);
+            Apply(h, s.Owner, s.AppWindowBit);
             Version++;
             // An owned window gets no taskbar button back; only an unowned, visible window is
             // shown again.
@@ -131,8 +131,8 @@ namespace DrateTra
             s = new State();
             s.Pid = Win.PidOf(h);
             s.Owner = Win.GetWindow(h, 4); // GW_OWNER
-            s.Always = Win.GetWindowLong(h, ExStyle) & AppWindow;
-            changed[h] = s;
+            s.AppWindowBit = Win.GetWindowLong(h, ExStyle) & AppWindow;
+            records[h] = s;
             Version++;
             return s;
         }

@@ -56,8 +56,8 @@ namespace DrateTra
         // without asking where to save.
         static void Web(string profile, bool freshSession)
         {
-            string lock_ = Path.Combine(profile, "lockfile");
-            if (File.Exists(lock_)) File.Delete(lock_);
+            string lockFile = Path.Combine(profile, "lockfile");
+            if (File.Exists(lockFile)) File.Delete(lockFile);
 
             var json = WebPermission.Load(profile);
             var d = WebPermission.Child(json, "download", true);
@@ -103,9 +103,9 @@ namespace DrateTra
             Match setting = Regex.Match(text, "\"new_zrf_path\"\\s*:\\s*\\{[^{}]*\\}");
             if (setting.Success)
             {
-                var path2 = Regex.Match(setting.Value, "\"path\"\\s*:\\s*(\"(?:[^\"\\\\]|\\\\.)*\")");
-                if (!path2.Success) return;
-                string current = serializer.Deserialize<string>(path2.Groups[1].Value);
+                var pathValue = Regex.Match(setting.Value, "\"path\"\\s*:\\s*(\"(?:[^\"\\\\]|\\\\.)*\")");
+                if (!pathValue.Success) return;
+                string current = serializer.Deserialize<string>(pathValue.Groups[1].Value);
                 // Only a default-looking folder is replaced, never one the user chose.
                 bool defaultish = current.Length == 0 || Same(current, "Downloads")
                     || current.EndsWith("Zalo Received Files", StringComparison.OrdinalIgnoreCase)
@@ -113,8 +113,8 @@ namespace DrateTra
                 if (!defaultish || Same(current, Folder)) return;
                 // start is the absolute offset of the quoted path value: the setting's offset plus
                 // the group's offset inside it.
-                int start = setting.Index + path2.Groups[1].Index;
-                updated = text.Substring(0, start) + folder + text.Substring(start + path2.Groups[1].Length);
+                int start = setting.Index + pathValue.Groups[1].Index;
+                updated = text.Substring(0, start) + folder + text.Substring(start + pathValue.Groups[1].Length);
             }
             else
             {

@@ -74,11 +74,11 @@ namespace DrateTra {
             }
             // Holds the Zalo or Lark program path for the account's kind, or null when it isn't
             // installed.
-            var lark = Programs.Of(a.Kind);
-            if (lark == null) {
+            var program = Programs.Of(a.Kind);
+            if (program == null) {
                 throw new FileNotFoundException("Không tìm thấy " + Programs.FileName(a.Kind) + " trên máy.");
             }
-            var info = new ProcessStartInfo(lark);
+            var info = new ProcessStartInfo(program);
             info.UseShellExecute = false;    // so the environment set below reaches it
             // Downloads are prepared only when none of the account's processes is running.
             if (a.Pids.Count == 0) Downloads.Prepare(a);

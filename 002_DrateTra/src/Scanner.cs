@@ -131,7 +131,7 @@ namespace DrateTra
                     // Only the account keyed "larkpc" uses the real roaming folder; every other
                     // LarkApp account uses the AppData\Roaming inside its own profile.
                     string roaming = a.Key == "larkpc" ? Paths.Roaming : Path.Combine(Paths.Profile(a.ProfileName), @"AppData\Roaming");
-                    keyOfDir[Norm(Path.Combine(roaming, "LarkInternationalSingleton"))] = a.Key;
+                    keyOfDir[Norm(Path.Combine(roaming, Paths.LarkSingleton))] = a.Key;
                 }
             }
             return keyOfDir;
@@ -208,13 +208,13 @@ namespace DrateTra
                     }
                     // Rows are collected by pid first, because the query results come back in no
                     // particular order.
-                    Dictionary<int, Proc> wins = new Dictionary<int, Proc>();
+                    Dictionary<int, Proc> rows = new Dictionary<int, Proc>();
                     using (ManagementObjectSearcher s = new ManagementObjectSearcher("SELECT ProcessId, CommandLine, ExecutablePath FROM Win32_Process WHERE " + where))
                     using (ManagementObjectCollection rowsFound = s.Get())
                         foreach (ManagementObject w in rowsFound)
                         {
                             int pid = Convert.ToInt32(w["ProcessId"]);
-                            wins[pid] = new Proc { Cmd = w["CommandLine"] as string, Path = w["ExecutablePath"] as string };
+                            rows[pid] = new Proc { Cmd = w["CommandLine"] as string, Path = w["ExecutablePath"] as string };
                             w.Dispose();
                         }
                     // Every row of the batch is cached, including one WMI returned nothing for;
@@ -224,7 +224,7 @@ namespace DrateTra
                     {
                         Proc p = unknown[i];
                         Proc w;
-                        if (wins.TryGetValue(p.Pid, out w)) { p.Cmd = w.Cmd; p.Path = w.Path; }
+                        if (rows.TryGetValue(p.Pid, out w)) { p.Cmd = w.Cmd; p.Path = w.Path; }
                         known[p.Pid] = p;
                     }
                 }
@@ -286,7 +286,7 @@ namespace DrateTra
                 if (m.Success) mainOf[w.Parent] = Norm(m.Groups["d"].Value);
             }
             // Lark's data folder is read from its message windows, in one pass for every process.
-            Dictionary<int, string> windowDir = Win.MessageWindows("Chrome_MessageWindow", @"\LarkInternationalSingleton");
+            Dictionary<int, string> windowDir = Win.MessageWindows("Chrome_MessageWindow", "\\" + Paths.LarkSingleton);
 
             Dictionary<string, List<int>> found = new Dictionary<string, List<int>>();
             foreach (Proc w in rows)

@@ -424,8 +424,7 @@ namespace DrateTra
         public static bool Resizable(IntPtr h)
         {
             if (WebHost.IsHost(h)) return true;
-            bool kept = (GetWindowLong(h, GWL_STYLE) & WS_THICKFRAME) != 0;
-            return kept;
+            return (GetWindowLong(h, GWL_STYLE) & WS_THICKFRAME) != 0;
         }
 
         // Cua so co ton tai va dang hien.

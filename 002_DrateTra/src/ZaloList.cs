@@ -128,9 +128,9 @@ namespace DrateTra
         /// Where the row an earlier reading stands for (its topmost unread row) now starts: the top
         /// of the row in this window, at 96 dpi, or -1 when no row here has its avatar and name.
         /// </summary>
-        public int Locate(ZaloList row)
+        public int Locate(ZaloList earlier)
         {
-            Row wanted = row == null ? null : row.rows.Find(r => r.Unread);
+            Row wanted = earlier == null ? null : earlier.rows.Find(r => r.Unread);
             if (wanted == null) return -1;
             Row best = null;
             int bestOff = int.MaxValue;
