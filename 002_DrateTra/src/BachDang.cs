@@ -296,10 +296,10 @@ namespace DrateTra
             {
                 SkipSep(d, ref i);
                 if (i >= n) break;
-                char ch2 = d[i];
-                if ((ch2 >= 'A' && ch2 <= 'Z') || (ch2 >= 'a' && ch2 <= 'z'))
+                char ch = d[i];
+                if ((ch >= 'A' && ch <= 'Z') || (ch >= 'a' && ch <= 'z'))
                 {
-                    cmd = ch2;
+                    cmd = ch;
                     i++;
                 }
                 if (cmd == 'M')

@@ -52,16 +52,14 @@ namespace DrateTra {
           float c0 = x0 + 0.6666667f * (mid - x0);
           float cy = y + 0.6666667f * drop;
           float c1 = x1 + 0.6666667f * (mid - x1);
-          float cy2 = y + 0.6666667f * drop;
-          g.DrawBezier(brass, x0, y, c0, cy, c1, cy2, x1, y);
+          g.DrawBezier(brass, x0, y, c0, cy, c1, cy, x1, y);
 
           // Even bays get a slightly larger bead with the bead brush, odd bays a smaller one with
           // the silver brush, so the colours alternate along the cord.
           float r = (i % 2 == 0 ? 1.2f : 1.1f) * scale;
-          float cx = mid;
           float cyg = y + drop * 0.55f;
           g.FillEllipse(i % 2 == 0 ? bead : silver,
-                        cx - r, cyg - r, r * 2f, r * 2f);
+                        mid - r, cyg - r, r * 2f, r * 2f);
         }
       }
 
@@ -358,9 +356,9 @@ namespace DrateTra {
       // Sparks and rockets are clipped to the area above the river so the water shows only the
       // reflections.
       bool reflect = !narrowZone && lay.Valid;
-      GraphicsState river = null;
+      GraphicsState unclipped = null;
       if (reflect) {
-        river = g.Save();
+        unclipped = g.Save();
         g.SetClip(new RectangleF(0f, 0f, w,
                                  Math.Max(0f, lay.RiverRect.Top)));
       }
@@ -453,8 +451,8 @@ namespace DrateTra {
         }
       }
 
-      if (river != null) {
-        g.Restore(river);
+      if (unclipped != null) {
+        g.Restore(unclipped);
         DrawRiverReflections(g, lay.RiverRect, dt);
       } else {
         // With no river to draw in, pending reflections are dropped, as for a river too small.

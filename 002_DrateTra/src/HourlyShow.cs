@@ -19,7 +19,7 @@ namespace DrateTra
     /// The hourly show: in the last ten seconds before each hour a countdown gauge
     /// runs over the stage, then on the hour the caller's salvo fires while the current
     /// time glows at the center. Nothing happens off the hour. Pure display: composited
-    /// over the sand stage (BachDangScene) - no window of its own.
+    /// over the sand stage (BachDang) - no window of its own.
     ///
     /// An hour is celebrated at most once, and an hour that was already under way when
     /// the stage was shown (or whose show was interrupted) stays silent.
@@ -104,13 +104,13 @@ namespace DrateTra
 
             if (mode == Mode.Celebrating)
             {
-                double elapsed60 = (now - activeHour).TotalSeconds;
+                double sinceHour = (now - activeHour).TotalSeconds;
                 // The show ends 6.4 s past the hour. A reading more than one second before the
                 // hour, after the clock moved back, also ends it.
-                if (elapsed60 >= 6.4 || elapsed60 < -1) { Reset(); return WaitMsUntilNext(now); }
+                if (sinceHour >= 6.4 || sinceHour < -1) { Reset(); return WaitMsUntilNext(now); }
                 DateTime showTime = now < activeHour ? activeHour : now; // hold 00:00:00 until the hour really arrives
                 clockText = showTime.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
-                if (elapsed60 < 5.5)
+                if (sinceHour < 5.5)
                 {
                     // Same rhythm as the countdown exit: hold the clock long enough to read. The
                     // veil keeps the full strength it started at.
@@ -118,13 +118,13 @@ namespace DrateTra
                     // Example: 0.2 s past the hour the text is at 0.2 / 0.45 ≈ 0.44 opacity. A
                     // celebration that starts up to 3 s late shows the text at full opacity at
                     // once.
-                    stageAlpha = (float)Math.Min(1.0, elapsed60 / 0.45);
+                    stageAlpha = (float)Math.Min(1.0, sinceHour / 0.45);
                 }
                 else
                 {
                     // The last 0.9 s fades veil and text together: at 5.95 s the fade is 1 - 0.45
                     // / 0.9 = 0.5.
-                    float fade = (float)Math.Max(0.0, 1.0 - (elapsed60 - 5.5) / 0.9);
+                    float fade = (float)Math.Max(0.0, 1.0 - (sinceHour - 5.5) / 0.9);
                     dimFade = fade;
                     stageAlpha = fade;
                 }
@@ -231,13 +231,12 @@ namespace DrateTra
         public void DrawDim(Graphics g, int w, int h, bool narrowPanel, float scale)
         {
             if (dimFade <= 0.01f) return;
-            // skyHeight is used as the veil's bottom y. Both the top and bottom insets grow on a
-            // narrow panel.
+            // Both the top and bottom insets grow on a narrow panel.
             float skyTop = (narrowPanel ? 76f : 56f) * scale;
-            float skyHeight = h - (narrowPanel ? 60f : 36f) * scale;
+            float skyBottom = h - (narrowPanel ? 60f : 36f) * scale;
             // Panels too short to leave a 20 px band get no veil.
-            if (skyHeight - skyTop < 20f) return;
-            RectangleF skyRect = new RectangleF(0f, skyTop, w, skyHeight - skyTop);
+            if (skyBottom - skyTop < 20f) return;
+            RectangleF skyRect = new RectangleF(0f, skyTop, w, skyBottom - skyTop);
             bool celebrating = mode == Mode.Celebrating;
             // Deep-night tint rather than black, so the veil stays inside the
             // scene's own palette.
@@ -263,7 +262,7 @@ namespace DrateTra
         /// <summary>
         /// The number or clock itself: a round countdown gauge + figure over the river
         /// stage during the run-up, then the current time once the fireworks open.
-        /// Placement comes from BachDangScene's shared river geometry.
+        /// Placement comes from BachDang's shared river geometry.
         /// </summary>
         public void DrawStage(Graphics g, int w, int h, BachDangLayout lay, float scale)
         {
@@ -318,36 +317,36 @@ namespace DrateTra
             }
 
             // Smooth swell with held easing.
-            float lift, alpha;
-            // Four phases over each beat, where lift scales opacity and alpha scales size. From 0
+            float opacity, swell;
+            // Four phases over each beat; opacity fades the figure and swell sizes it. From 0
             // to 0.16 the figure fades in and grows to 1.04, from 0.16 to 0.34 it holds, and from
             // 0.34 to 0.78 it dims to 0.92 while growing to 1.06. The rest fades it to zero while
-            // it grows to 1.24. Example at progress 0.5: s = 0.364, lift 0.971, size ×1.022.
+            // it grows to 1.24. Example at progress 0.5: s = 0.364, opacity 0.971, size ×1.022.
             if (progress < 0.16f)
             {
                 float s = progress / 0.16f;
-                lift = s;
-                alpha = 0.74f + 0.30f * s;
+                opacity = s;
+                swell = 0.74f + 0.30f * s;
             }
             else if (progress < 0.34f)
             {
                 float s = (progress - 0.16f) / 0.18f;
-                lift = 1f;
-                alpha = 1.04f - 0.04f * s;
+                opacity = 1f;
+                swell = 1.04f - 0.04f * s;
             }
             else if (progress < 0.78f)
             {
                 float s = (progress - 0.34f) / 0.44f;
-                lift = 1f - 0.08f * s;
-                alpha = 1f + 0.06f * s;
+                opacity = 1f - 0.08f * s;
+                swell = 1f + 0.06f * s;
             }
             else
             {
                 float s = (progress - 0.78f) / 0.22f;
-                lift = 0.92f * (1f - s);
-                alpha = 1.06f + 0.18f * s;
+                opacity = 0.92f * (1f - s);
+                swell = 1.06f + 0.18f * s;
             }
-            float effectiveAlpha = lift * stageAlpha;
+            float effectiveAlpha = opacity * stageAlpha;
             // Nothing is drawn once the fade-out nearly reaches zero.
             if (effectiveAlpha <= 0.02f) return;
 
@@ -355,7 +354,7 @@ namespace DrateTra
             bool golden = shownSec <= 3;
             float baseSize = Math.Min(60f * scale, diameter * 1.08f);   // never overflow the gauge
             // A 14 px floor keeps the figure legible at small scales.
-            float size = Math.Max(14f, baseSize * alpha);
+            float size = Math.Max(14f, baseSize * swell);
             Color fg = golden ? Color.FromArgb(255, 243, 204) : Color.FromArgb(245, 227, 172); // gold-cream for the last three, sand before
             Color glow = golden ? Color.FromArgb(255, 236, 179) : Color.FromArgb(245, 226, 168);
             DrawGlowingCenterText(g, shownSec.ToString(CultureInfo.InvariantCulture), size, cx, cy, fg, glow, effectiveAlpha, scale);
@@ -442,7 +441,7 @@ namespace DrateTra
     }
 
     /// <summary>
-    /// Pixel geometry of the bach dang drawing, cached by BachDangScene: the stretch
+    /// Pixel geometry of the bach dang drawing, cached by BachDang: the stretch
     /// rects of the drawing, the river center-line column shared by icon, wordmark,
     /// countdown and clock, and where the wordmark's top edge falls. Valid stays false
     /// until the first drawn frame establishes it.

@@ -9,7 +9,6 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Management;
 using System.Windows.Forms;
 
 namespace DrateTra
@@ -90,14 +89,14 @@ namespace DrateTra
         public void Draw(Graphics g, Rectangle r)
         {
             // u maps the 96-unit design height onto the rectangle, and everything is centered
-            // horizontally on cx. ring is where the star and its glow sit.
+            // horizontally on cx. The star and its glow sit at starY.
             float u = r.Height / 96f;
-            float cx = r.X + r.Width / 2f, cy = r.Y, ring = cy + 11 * u;
+            float cx = r.X + r.Width / 2f, cy = r.Y, starY = cy + 11 * u;
 
             // Quang vang sau ngoi sao
             using (GraphicsPath glow = new GraphicsPath())
             {
-                glow.AddEllipse(cx - 15 * u, ring - 15 * u, 30 * u, 30 * u);
+                glow.AddEllipse(cx - 15 * u, starY - 15 * u, 30 * u, 30 * u);
                 using (PathGradientBrush brush = new PathGradientBrush(glow))
                 {
                     brush.CenterColor = Color.FromArgb(190, 255, 232, 150);
@@ -134,7 +133,7 @@ namespace DrateTra
             Present(g, cx - 33 * u, cy + 85 * u, 18 * u, 15 * u, Color.FromArgb(76, 170, 96), Color.FromArgb(224, 44, 52), u);
             Present(g, cx + 11 * u, cy + 83 * u, 21 * u, 17 * u, Color.FromArgb(255, 246, 236), Color.FromArgb(224, 44, 52), u);
             Present(g, cx - 11 * u, cy + 90 * u, 14 * u, 11 * u, Color.FromArgb(248, 190, 62), Color.FromArgb(36, 128, 74), u);
-            Star(g, cx, ring, u);
+            Star(g, cx, starY, u);
         }
 
         // Ngoi sao vang 5 canh tren dinh cay
@@ -241,8 +240,8 @@ namespace DrateTra
             using (Brush red = new SolidBrush(Red)) g.FillRectangle(red, r);
             using (Brush stripe = new SolidBrush(Color.FromArgb(50, 255, 190, 170)))
             {
-                int band = Math.Max(4, r.Height / 2);
-                for (int x = r.X; x < r.Right; x += band) g.FillRectangle(stripe, x, r.Y, band / 2, r.Height);
+                int period = Math.Max(4, r.Height / 2);
+                for (int x = r.X; x < r.Right; x += period) g.FillRectangle(stripe, x, r.Y, period / 2, r.Height);
                 g.FillRectangle(stripe, r.X, r.Y + r.Height * 3 / 8, r.Width, r.Height / 4);
             }
             using (Pen gold = new Pen(Gold, Math.Max(1, r.Height / 14f)))

@@ -237,11 +237,11 @@ namespace DrateTra {
                     return;
                 }
             }
-            string[] l = ReadLines(file);
+            string[] lines = ReadLines(file);
             // The member file holds the id on line one and the version on line two. A file reading
             // "pastel" then "1.2", loaded under version "1.3", gives a null id, so Default is
             // used. A one-line file does the same.
-            string id = l.Length > 1 && l[1].Trim() == version ? l[0].Trim() : null;
+            string id = lines.Length > 1 && lines[1].Trim() == version ? lines[0].Trim() : null;
             Use(Find(id) ?? Default);
         }
 
