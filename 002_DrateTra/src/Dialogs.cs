@@ -11,7 +11,6 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace DrateTra {
@@ -79,8 +78,8 @@ static class Dialogs {
                 chosen = keys;
                 // usedBy names whatever already holds the combination, or returns null. The dialog
                 // only warns about it and reassigns nothing itself.
-                string owner2 = usedBy(keys);
-                say(owner2 == null ? "Bấm Lưu để dùng." : "Đang gán cho \"" + owner2 + "\". Bấm Lưu sẽ chuyển sang đây.", false);
+                string holder = usedBy(keys);
+                say(holder == null ? "Bấm Lưu để dùng." : "Đang gán cho \"" + holder + "\". Bấm Lưu sẽ chuyển sang đây.", false);
             };
 
             save.Click += delegate {

@@ -11,7 +11,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -250,11 +249,9 @@ namespace DrateTra
             using (Font label = new Font("Segoe UI", 10f, FontStyle.Bold))
             {
                 TextRenderer.DrawText(g, "Máy này đã bị khóa", head, new Rectangle(0, S(14), Width, S(30)),
-                    Theme.Current.Bad, BackColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix
-                        | TextFormatFlags.VerticalCenter);
+                    Theme.Current.Bad, BackColor, Middle);
                 TextRenderer.DrawText(g, "Chỉ còn dùng được Zalo chính và Messenger.\nLiên hệ admin để được mở.",
-                    soft, new Rectangle(S(20), S(52), Width - S(40), S(40)), Theme.Current.Soft, BackColor,
-                    TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
+                    soft, new Rectangle(S(20), S(52), Width - S(40), S(40)), Theme.Current.Soft, BackColor, Wrapped);
 
                 // The two themes that do not follow the accent get their own fill.
                 Color fill = Theme.Current.Flat ? Color.FromArgb(38, 108, 220)
@@ -262,8 +259,7 @@ namespace DrateTra
                 using (Brush brush = new SolidBrush(fill))
                 using (GraphicsPath path = Images.RoundRect(Link, S(9)))
                     g.FillPath(brush, path);
-                TextRenderer.DrawText(g, "Liên hệ admin…", label, Link, Color.White, fill,
-                    TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
+                TextRenderer.DrawText(g, "Liên hệ admin…", label, Link, Color.White, fill, Middle);
                 DrawCopyLine(g, soft, Theme.Current.Soft);
             }
         }
@@ -282,12 +278,12 @@ namespace DrateTra
 
             using (Font head = new Font("Segoe UI", 11f, FontStyle.Bold))
             using (Font small = new Font("Segoe UI", 9f))
-            using (Font photo = new Font("Segoe UI", 12f, FontStyle.Bold))
+            using (Font price = new Font("Segoe UI", 12f, FontStyle.Bold))
             {
                 TextRenderer.DrawText(g, "Gia hạn DrateTra", head, new Rectangle(0, S(8), Width, S(30)),
-                    t.Text, BackColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
+                    t.Text, BackColor, Middle);
                 TextRenderer.DrawText(g, reason, small, new Rectangle(S(20), S(40), Width - S(40), S(40)),
-                    t.Warn, BackColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
+                    t.Warn, BackColor, Wrapped);
 
                 using (GraphicsPath shape = Images.RoundRect(card, S(14)))
                     g.FillPath(Brushes.White, shape);
@@ -310,10 +306,9 @@ namespace DrateTra
                         // Dark text, since the card stays white in every theme.
                         Color dark = Color.FromArgb(28, 38, 60);
                         TextRenderer.DrawText(g, info.Holder, bank, new Rectangle(card.X, card.Bottom - S(48), card.Width, S(20)),
-                            dark, Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
+                            dark, Color.White, Middle);
                         TextRenderer.DrawText(g, info.Bank + " · " + info.Account, small,
-                            new Rectangle(card.X, card.Bottom - S(28), card.Width, S(20)), dark, Color.White,
-                            TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
+                            new Rectangle(card.X, card.Bottom - S(28), card.Width, S(20)), dark, Color.White, Middle);
                     }
                 }
                 else
@@ -324,32 +319,27 @@ namespace DrateTra
                     Rectangle inner = Rectangle.Inflate(card, -S(16), 0);
                     // The height is measured with a 1000 px limit so the wrapped block can be
                     // centred vertically in the card.
-                    Size block = TextRenderer.MeasureText(say, small, new Size(inner.Width, 1000),
-                        TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
+                    Size block = TextRenderer.MeasureText(say, small, new Size(inner.Width, 1000), Wrapped);
                     TextRenderer.DrawText(g, say, small, new Rectangle(inner.X, inner.Y + (inner.Height - block.Height) / 2,
-                        inner.Width, block.Height), Color.FromArgb(90, 100, 125), Color.White,
-                        TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
+                        inner.Width, block.Height), Color.FromArgb(90, 100, 125), Color.White, Wrapped);
                 }
 
                 int foot = card.Bottom + S(8);
-                TextRenderer.DrawText(g, "12.000đ / 30 ngày", photo, new Rectangle(0, foot, Width, S(26)),
-                    t.Text, BackColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
+                TextRenderer.DrawText(g, "12.000đ / 30 ngày", price, new Rectangle(0, foot, Width, S(26)),
+                    t.Text, BackColor, Middle);
                 // With a non-empty prefix the note is the prefix, a space and the machine code;
                 // otherwise it is the machine code alone.
                 string tag = info != null && info.Prefix.Length > 0 ? info.Prefix + " " + bar.MachineCode : bar.MachineCode;
                 TextRenderer.DrawText(g, "Nội dung chuyển khoản: " + tag, small,
-                    new Rectangle(0, foot + S(28), Width, S(20)), soft, BackColor,
-                    TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
+                    new Rectangle(0, foot + S(28), Width, S(20)), soft, BackColor, Middle);
                 TextRenderer.DrawText(g, "Thời gian còn lại: " + bar.Countdown, small,
-                    new Rectangle(0, foot + S(48), Width, S(20)), faint, BackColor,
-                    TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
+                    new Rectangle(0, foot + S(48), Width, S(20)), faint, BackColor, Middle);
                 TextRenderer.DrawText(g, state, small, new Rectangle(S(8), foot + S(70), Width - S(16), S(36)),
-                    good ? t.Good : faint, BackColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
+                    good ? t.Good : faint, BackColor, Wrapped);
                 DrawCopyLine(g, small, soft);
 
                 using (Font under = new Font("Segoe UI", 9f, FontStyle.Underline))
-                    TextRenderer.DrawText(g, "Liên hệ admin…", under, Link, t.Link, BackColor,
-                        TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
+                    TextRenderer.DrawText(g, "Liên hệ admin…", under, Link, t.Link, BackColor, Middle);
             }
         }
 
@@ -357,9 +347,7 @@ namespace DrateTra
 
         private static int TextWidth(string text, Font font)
         {
-            return TextRenderer.MeasureText(text, font, Size.Empty,
-                TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter
-                    | TextFormatFlags.NoPadding).Width;
+            return TextRenderer.MeasureText(text, font, Size.Empty, Line).Width;
         }
 
         // One line: the code with a small copy mark after it, or a tick and
@@ -373,8 +361,7 @@ namespace DrateTra
             if (done && !copied)
             {
                 TextRenderer.DrawText(g, "Chưa chép được, bấm lại", plain, new Rectangle(0, Copy.Y, Width, Copy.Height),
-                    Theme.Current.Warn, BackColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix
-                        | TextFormatFlags.VerticalCenter);
+                    Theme.Current.Warn, BackColor, Middle);
                 return;
             }
 
@@ -382,8 +369,7 @@ namespace DrateTra
             int words = TextWidth(MachineLine, plain);
             int left = Copy.X + S(6);
             TextRenderer.DrawText(g, MachineLine, plain, new Rectangle(left, Copy.Y, words, Copy.Height),
-                ink, BackColor, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine
-                    | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+                ink, BackColor, Line);
 
             // The icon sits 6 px after the text, vertically centred in the button, matching the
             // width PlaceCopy reserved.
@@ -401,8 +387,7 @@ namespace DrateTra
                     });
                 }
                 TextRenderer.DrawText(g, "Đã chép", plain, new Rectangle(a.Right + S(4), Copy.Y, S(80), Copy.Height),
-                    green, BackColor, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine
-                        | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+                    green, BackColor, Line);
                 return;
             }
 

@@ -172,9 +172,9 @@ namespace DrateTra {
             // that was removed.
             var taken = Lines(Paths.RemovedFile);
             foreach (var a in list) taken.Add(a.Key);
-            var ho = Path.Combine(Paths.Root, "ho-so");
-            if (Directory.Exists(ho)) {
-                foreach (var d in Directory.GetDirectories(ho)) taken.Add(Path.GetFileName(d));
+            var profiles = Path.Combine(Paths.Root, "ho-so");
+            if (Directory.Exists(profiles)) {
+                foreach (var d in Directory.GetDirectories(profiles)) taken.Add(Path.GetFileName(d));
             }
             foreach (var key in taken) {
                 var m = pattern.Match(key);
@@ -207,14 +207,14 @@ namespace DrateTra {
             if (File.Exists(Paths.UpgradeFile)) return;
             Directory.CreateDirectory(Paths.Root);
             var removed = Lines(Paths.RemovedFile);
-            var profiled = Lines(Paths.OrderFile);
+            var ordered = Lines(Paths.OrderFile);
             var zalo = new List<string>();
             foreach (var key in new[] { "zalo2", "zalo3" }) {
                 if (removed.Contains(key)) continue;
                 // A key counts when the order file names it or its profile folder exists. Such
                 // keys go ahead of the lines already in the Zalo file, which follow without
                 // duplicates.
-                if (profiled.Contains(key) || Directory.Exists(Paths.Profile(key))) zalo.Add(key);
+                if (ordered.Contains(key) || Directory.Exists(Paths.Profile(key))) zalo.Add(key);
             }
             foreach (var key in Lines(Paths.ZaloFile)) {
                 if (!zalo.Contains(key)) zalo.Add(key);
@@ -265,14 +265,14 @@ namespace DrateTra {
             // apps.txt: web tabs she added.
             if (File.Exists(Paths.AppsFile)) {
                 foreach (var line in File.ReadAllLines(Paths.AppsFile, Encoding.UTF8)) {
-                    var a = line.Split(new[] { '|' }, 3);
+                    var p = line.Split(new[] { '|' }, 3);
                     Uri web;
                     // Key must be "web" plus word characters, name non-empty and URL absolute. A
                     // line that fails is skipped here and is gone after the next Save, which
                     // rewrites apps.txt from the list.
-                    if (a.Length == 3 && Regex.IsMatch(a[0], @"^web\w+$") && a[1].Length > 0
-                        && Uri.TryCreate(a[2], UriKind.Absolute, out web)) {
-                        list.Add(Account.Web(a[0], a[1], web.AbsoluteUri, false));
+                    if (p.Length == 3 && Regex.IsMatch(p[0], @"^web\w+$") && p[1].Length > 0
+                        && Uri.TryCreate(p[2], UriKind.Absolute, out web)) {
+                        list.Add(Account.Web(p[0], p[1], web.AbsoluteUri, false));
                     }
                 }
             }
@@ -411,11 +411,11 @@ namespace DrateTra {
             foreach (var a in list) {
                 if (a.Kind == Kind.ZaloOtherUser) continue;
                 // An added web tab's name rides on its apps.txt line instead of names.txt.
-                var builtIn = a.Kind == Kind.Web && !a.BuiltIn;
-                if (!builtIn) names.Add(a.Key + "=" + a.Name);
+                var addedWebTab = a.Kind == Kind.Web && !a.BuiltIn;
+                if (!addedWebTab) names.Add(a.Key + "=" + a.Name);
                 // The first field written is the Key, which Load reads back. Built-in accounts land
                 // here only when their profile differs from the default.
-                if (builtIn || a.ProfileName != a.DefaultProfile) {        // added tabs AND accounts on another profile
+                if (addedWebTab || a.ProfileName != a.DefaultProfile) {        // added tabs AND accounts on another profile
                     apps.Add(a.Key + "|" + a.Name.Replace('|', '/') + "|" + a.Url);
                 }
             }
