@@ -441,10 +441,10 @@ namespace DrateTra
     }
 
     /// <summary>
-    /// Pixel geometry of the bach dang drawing, cached by BachDang: the stretch
+    /// Pixel geometry of the bach dang drawing, as BachDang.Measure works it out: the stretch
     /// rects of the drawing, the river center-line column shared by icon, wordmark,
-    /// countdown and clock, and where the wordmark's top edge falls. Valid stays false
-    /// until the first drawn frame establishes it.
+    /// countdown and clock, and where the wordmark's top edge falls. Valid is false when
+    /// the area is too small for the drawing.
     /// </summary>
     internal struct BachDangLayout
     {

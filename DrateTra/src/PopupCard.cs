@@ -79,7 +79,7 @@ namespace DrateTra
             // recreates it.
             base.OnHandleCreated(e);
             int corners = 2;       // DWMWCP_ROUND quanh mep ngoai
-            int borderColor = -2;        // DWMWA_COLOR_NONE: bo vien he thong
+            int borderColor = -2;  // DWMWA_COLOR_NONE: bo vien he thong
             Win.DwmSetWindowAttribute(Handle, 33, ref corners, 4);
             Win.DwmSetWindowAttribute(Handle, 34, ref borderColor, 4);
         }
